@@ -118,7 +118,7 @@ public sealed class ReferralViewModel : ObservableObject
         _pending.Remove(_username);
         if (_shutdown || !_sessionAlive()) return;
         var title = Loc.T("Referans kodu");
-        var text = r.Kind == ReferralAttachKind.Applied
+        var text = r.Kind == ReferralAttachKind.Attached
             ? string.Format(Loc.T("Referans kodu {0} hesabına eklendi."), code)
             : RefusalText(r.Code, code);
         try { _inform(title, text); } catch { /* duyuru inert geçildiyse / pencere yok */ }

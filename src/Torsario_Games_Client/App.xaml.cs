@@ -236,11 +236,11 @@ public partial class App : Application
         const int voicePort = 65011;
         var voice = new VoiceService(userSettings);
         var voiceVm = new VoiceViewModel(voice, voiceHost, voicePort,
-            accessTokenProvider: () => (auth as ApiAuthService)?.SessionToken,
-            displayNameProvider: () => string.IsNullOrWhiteSpace(social.ActiveCharName) ? session.CurrentAccount?.Username ?? "Oyuncu" : social.ActiveCharName!);
+            token: () => (auth as ApiAuthService)?.SessionToken,
+            name: () => string.IsNullOrWhiteSpace(social.ActiveCharName) ? session.CurrentAccount?.Username ?? "Oyuncu" : social.ActiveCharName!);
         var communityVm = new CommunityViewModel(social, voice, voiceHost, voicePort,
-            accessTokenProvider: () => (auth as ApiAuthService)?.SessionToken,
-            myNameProvider: () => string.IsNullOrWhiteSpace(social.ActiveCharName) ? session.CurrentAccount?.Username ?? "Oyuncu" : social.ActiveCharName!);
+            token: () => (auth as ApiAuthService)?.SessionToken,
+            name: () => string.IsNullOrWhiteSpace(social.ActiveCharName) ? session.CurrentAccount?.Username ?? "Oyuncu" : social.ActiveCharName!);
 
         var savedAccount = remember.Load();
         var savedApiToken = remember.LoadToken();
@@ -284,13 +284,13 @@ public partial class App : Application
         var mainVm = new MainViewModel(
             loginFactory: () => new LoginViewModel(auth, session, remember),
             shellFactory: () => new ShellViewModel(session, games, catalog, updater, launcher, store, installPicker, auth, social, userSettings,
-                onQuit: () =>
+                quit: () =>
                 {
                     ArcGuardHeartbeat.SetLauncherExitReason("user_quit");
                     _tray?.ExitApp();
                 }, voice: voiceVm, community: communityVm, hero2008Maint: hero2008Maint, social2008: social2008,
-                discordLink: discordLink, support: support, referral: referral),
-            startInShell: resumed,
+                discord: discordLink, support: support, referral: referral),
+            startSignedIn: resumed,
             onSignOut: () => { session.SignOut(); remember.Clear(); });
 
         var window = new MainWindow { DataContext = mainVm };
@@ -308,7 +308,7 @@ public partial class App : Application
             gl.GameStarted += () => _tray?.HideToTray();
         }
 
-        _guardTray = new ArcGuardTray(window.Dispatcher, onOpenLauncher: () => _tray?.ShowLauncher());
+        _guardTray = new ArcGuardTray(window.Dispatcher, openLauncher: () => _tray?.ShowLauncher());
         SessionNotice.Received += info => window.Dispatcher.BeginInvoke(() => {
             try { var (title, body) = SessionNotice.Texts(info); ConfirmWindow.Alert(title, body); } catch { }
         });
@@ -410,7 +410,7 @@ private async Task CheckForUpdateAndNotifyAsync(LauncherUpdateService updater, W
             try { window.Show(); window.WindowState = WindowState.Normal; window.Activate(); } catch { }
             if (ArcGuardHeartbeat.IsActive && !ConfirmWindow.Ask(Loc.T("İstemci yeniden başlatılsın mı?"),
                 string.Format(Loc.T("Yeni sürüm {0} hazır. Hero Online 2008 açıkken istemci güncellenirse açık oyun da kapanır (ArcGuard koruması). İstersen oyunu kapattıktan sonra güncelle."), info.Version),
-                Loc.T("Yine de Güncelle"), highlightOk: true))
+                Loc.T("Yine de Güncelle"), danger: false))
             {
                 _notifiedUpdateVersion = null;
                 return;
@@ -470,7 +470,7 @@ private async Task CheckForUpdateAndNotifyAsync(LauncherUpdateService updater, W
         if (ArcGuardHeartbeat.IsActive
             && !ConfirmWindow.Ask(Loc.T("İstemci yeniden başlatılsın mı?"),
                 Loc.T("Hero Online 2008 açıkken istemci yeniden başlatılırsa açık oyun da kapanır (ArcGuard koruması). Yeni dil, istemci bir sonraki açılışında da uygulanır."),
-                Loc.T("Yeniden Başlat"), highlightOk: true))
+                Loc.T("Yeniden Başlat"), danger: false))
             return;
         SaveRestartSession();
         Restart();

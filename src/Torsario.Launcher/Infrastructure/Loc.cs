@@ -825,6 +825,8 @@ public static class Loc
         ["Kullanıcı adı ya da e-posta gerekli."] = "Username or email is required.",
         ["Kullanıcı adı {0}-{1} karakter olmalı ve yalnızca izin verilen karakterleri içerebilir."] =
             "Username must be {0}-{1} characters and may only contain allowed characters.",
+        ["Kullanıcı adı 4-18 karakter olmalı ve yalnızca harf ve rakam içerebilir."] =
+            "Username must be 4-18 characters and may only contain letters and digits.",
         ["Kullanıcı adı, e-posta ve şifre gereklidir."] = "Username, email and password are required.",
         ["Oturumun sona erdi. Lütfen tekrar giriş yap."] = "Your session has expired. Please sign in again.",
         ["Hesabına başka bir bilgisayardan giriş yapıldı. Lütfen tekrar giriş yap."] =

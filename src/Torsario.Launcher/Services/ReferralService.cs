@@ -74,6 +74,8 @@ public sealed record ReferralInfo(string Code, string Link, int Percent, int Cou
 
 public sealed record ReferralAttachResult(ReferralAttachKind Kind, string? Code);
 
+public enum ReferralAttachKind { Attached, Refused, Retry }
+
 public static class ReferralCode
 {
     public const string Alphabet = "23456789ABCDEFGHJKMNPQRSTUVWXYZ";

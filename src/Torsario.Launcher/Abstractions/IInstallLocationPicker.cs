@@ -1,0 +1,7 @@
+namespace Torsario.Launcher.Abstractions;
+
+/// <summary>Kurulum klasörü seçimi; null = kullanıcı vazgeçti.</summary>
+public interface IInstallLocationPicker
+{
+    string? Pick(string gameName, string folderName, long requiredBytes);
+}
