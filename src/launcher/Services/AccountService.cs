@@ -25,6 +25,41 @@ public sealed class PatchItemDto
     public string Name { get; init; } = "";
 }
 
+public sealed class ChatMessageDto
+{
+    public long Id { get; init; }
+    public bool Mine { get; init; }
+    public string Name { get; init; } = "";
+    public string Body { get; init; } = "";
+    public string At { get; init; } = "";
+}
+
+public sealed class CommunityRoleDto
+{
+    public long Id { get; init; }
+    public string Name { get; init; } = "";
+    public string Color { get; init; } = "";
+    public long Perms { get; init; }
+}
+
+public sealed class ServerBriefDto
+{
+    public long Id { get; init; }
+    public string Name { get; init; } = "";
+    public string Kind { get; init; } = "";
+    public bool IsOwner { get; init; }
+    public string Icon { get; init; } = "";
+}
+
+public sealed class CommunityFriendDto
+{
+    public string UserId { get; init; } = "";
+    public string Name { get; init; } = "";
+    public bool Incoming { get; init; }
+    public bool Outgoing { get; init; }
+    public bool Accepted { get; init; }
+}
+
 
 public sealed class CommunityChannelDto
 {
