@@ -197,6 +197,13 @@ public partial class App : Application
             auth = new DemoAuthService();
             catalog = new DemoGameCatalog();
         }
+        else if (!string.IsNullOrWhiteSpace(settings.Database?.Host))
+        {
+            // Postgres-direct: Database.Host doluysa hesap ve oyun sürümleri doğrudan veritabanından.
+            var db = new DbConnectionFactory(settings.Database);
+            auth = new PostgresAuthService(db, new Security.BcryptPasswordHasher());
+            catalog = new PostgresGameCatalog(db);
+        }
         else
         {
             auth = new ApiAuthService(Http, home, hero);

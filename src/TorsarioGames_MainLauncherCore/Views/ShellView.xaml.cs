@@ -92,7 +92,7 @@ public partial class ShellView : UserControl
         if (e.Key != Key.Enter) return;
         if ((Keyboard.Modifiers & ModifierKeys.Shift) != 0) return;
         e.Handled = true;
-        if (DataContext is ShellViewModel vm && vm.Friends.SendCommand.CanExecute(null))
-            vm.Friends.SendCommand.Execute(null);
+        if (DataContext is ShellViewModel vm && vm.ChatVm.SendCommand.CanExecute(null))
+            vm.ChatVm.SendCommand.Execute(null);
     }
 }
