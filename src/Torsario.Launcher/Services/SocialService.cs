@@ -412,6 +412,7 @@ public sealed class SocialService
             using var resp = await _http.SendAsync(req, ct);
             if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             {
+                SessionNotice.Inspect(resp, await resp.Content.ReadAsStringAsync(ct));
                 if (!path.StartsWith("/community")) OnUnauthorized?.Invoke();
                 return null;
             }
@@ -431,6 +432,7 @@ public sealed class SocialService
             using var resp = await _http.SendAsync(req, ct);
             if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             {
+                SessionNotice.Inspect(resp, await resp.Content.ReadAsStringAsync(ct));
                 if (!path.StartsWith("/community")) OnUnauthorized?.Invoke();
                 return false;
             }
@@ -451,6 +453,7 @@ public sealed class SocialService
             using var resp = await _http.SendAsync(req, ct);
             if (resp.StatusCode == System.Net.HttpStatusCode.Unauthorized)
             {
+                SessionNotice.Inspect(resp, await resp.Content.ReadAsStringAsync(ct));
                 if (!path.StartsWith("/community")) OnUnauthorized?.Invoke();
                 return null;
             }
@@ -498,6 +501,7 @@ public sealed class SocialService
         using var resp = await _http.SendAsync(req, ct);
         var status = resp.StatusCode;
         var text = await resp.Content.ReadAsStringAsync(ct);
+        if (status == System.Net.HttpStatusCode.Unauthorized) SessionNotice.Inspect(resp, text);
         return (status, text, resp.Headers.Date);
     }
 
