@@ -29,6 +29,10 @@ public static class Program
         {
             var api = app.MapGroup(prefix);
             Accounts.Map(api, state, realm);
+            Referral.Map(api, state, realm);
+            Support.Map(api, state, realm);
+            DiscordLink.Map(api, state, realm);
+            LauncherRelease.Map(api, state, realm);
         }
         return app;
     }
