@@ -30,6 +30,7 @@ public static class Program
             var api = app.MapGroup(prefix);
             Accounts.Map(api, state, realm);
         }
+        GameContent.Map(app, state);
         return app;
     }
 }

@@ -74,6 +74,7 @@ public sealed class EquipmentViewModel : ObservableObject
 {
     private readonly SocialService _social;
     private readonly HeroIconService _icons;
+    private readonly HeroUpgradeTable _upgrades;
     private readonly Action _onInstall;
     private readonly EquipmentOptions _opt;
     private int _loadSeq;                         // guards against out-of-order loads
@@ -82,6 +83,7 @@ public sealed class EquipmentViewModel : ObservableObject
     {
         _social = social;
         _icons  = icons;
+        _upgrades = new HeroUpgradeTable(icons);
         _onInstall = onInstall;
         _opt = options ?? EquipmentOptions.Hero2026;
         RefreshCommand = new AsyncRelayCommand(LoadAsync);
@@ -276,7 +278,7 @@ public sealed class EquipmentViewModel : ObservableObject
                 var inv = new EquipSlotItem
                 {
                     Slot = it.Slot, Name = it.Name, Plus = it.Plus, Type = it.Type, Uif = it.Uif,
-                    HasItem = true, Upgrade = it.UpgradeCode, IconRef = it.Icon
+                    HasItem = true, Upgrade = UpgradeText(it), IconRef = it.Icon
                 };
                 InventorySlots.Add(inv);
                 Slots.Add(inv);
@@ -330,10 +332,18 @@ public sealed class EquipmentViewModel : ObservableObject
             if (!bySlot.TryGetValue(slot, out var it))
                 e = new EquipSlotItem { Slot = slot, Label = Infrastructure.Loc.T(label), HasItem = false };
             else
-                e = new EquipSlotItem { Slot = slot, Label = Infrastructure.Loc.T(label), Name = it.Name, Plus = it.Plus, Type = it.Type, Uif = it.Uif, HasItem = true, Upgrade = it.UpgradeCode, IconRef = it.Icon };
+                e = new EquipSlotItem { Slot = slot, Label = Infrastructure.Loc.T(label), Name = it.Name, Plus = it.Plus, Type = it.Type, Uif = it.Uif, HasItem = true, Upgrade = UpgradeText(it), IconRef = it.Icon };
             col.Add(e);
             Slots.Add(e);
         }
+    }
+
+    // Upgrade numbers resolved through the game's own table; the server's code when the table has none.
+    private string UpgradeText(EquipItem it)
+    {
+        var code = _upgrades.Build(it.Upgrades);
+        if (code.Length == 0) code = it.UpgradeCode;
+        return string.IsNullOrEmpty(code) ? "" : string.Format(Infrastructure.Loc.T("Güçlendirme: {0}"), code);
     }
 
     // Hero 2026 slots the server actually sends, grouped by where they live.

@@ -688,7 +688,7 @@ public sealed class GamePanelViewModel : ObservableObject
             return;
         }
 
-        var progress = new Progress<UpdateProgress>(p => { ProgressPercent = p.Percent; });
+        var progress = new Progress<UpdateProgress>(ShowProgress);
 
         try
         {
@@ -723,14 +723,14 @@ public sealed class GamePanelViewModel : ObservableObject
 
     private Task RunUpdateInBackgroundAsync(CancellationToken token)
     {
-        IProgress<double> ui = new Progress<double>(p => ProgressPercent = p);
+        IProgress<UpdateProgress> ui = new Progress<UpdateProgress>(ShowProgress);
         long lastReport = 0;
         var progress = new SyncProgress<UpdateProgress>(p =>
         {
             var now = Environment.TickCount64;
             if (now - lastReport < 100 && p.Percent < 100) return;
             lastReport = now;
-            ui.Report(p.Percent);
+            ui.Report(p);
         });
         var dir = _installDir!;
         var version = _versionInfo;
@@ -859,6 +859,12 @@ public sealed class GamePanelViewModel : ObservableObject
             StatusMessage = Loc.T("Oyun başlatılamadı. Dosyalar eksik olabilir, yeniden indirmeyi dene.");
             Application.Current?.MainWindow?.Show();
         }
+    }
+
+    private void ShowProgress(UpdateProgress p)
+    {
+        ProgressPercent = p.Percent;
+        ProgressText = p.TotalBytes > 0 ? $"{p.Status} · {FormatBytes(p.BytesReceived)} / {FormatBytes(p.TotalBytes)}" : p.Status;
     }
 
     private static string FormatBytes(long bytes)
