@@ -34,6 +34,7 @@ public static class Program
             DiscordLink.Map(api, state, realm);
             LauncherRelease.Map(api, state, realm);
         }
+        GameContent.Map(app, state);
         return app;
     }
 }
