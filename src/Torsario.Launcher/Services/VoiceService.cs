@@ -208,7 +208,7 @@ public sealed class VoiceService : IDisposable
             {
                 WriteFrame(TypeAudio, _opusBuf, n);
                 var rms = (float)Math.Sqrt(sum / FrameSamples);
-                SetLocalSpeaking(rms > 0.02f);
+                SetLocalSpeaking(rms > _vadThreshold);
             }
         }
         catch { /* drop frame */ }
