@@ -28,7 +28,7 @@ public static class Accounts
 
     public static void Map(RouteGroupBuilder api, State state, string realm)
     {
-        api.MapPost("/auth/register", (HttpContext ctx) => Signed(ctx, state, b =>
+        api.MapPost("/auth/register", (HttpRequest req) => Signed(req, state, (ctx, b) =>
         {
             string username = Api.Str(b, "username").Trim(), email = Api.Str(b, "email").Trim(), password = Api.Str(b, "password");
             if (username.Length == 0 || email.Length == 0 || password.Length == 0)
@@ -60,7 +60,7 @@ public static class Accounts
             }
         });
 
-        api.MapPost("/auth/verify/resend", (HttpContext ctx) => Signed(ctx, state, b =>
+        api.MapPost("/auth/verify/resend", (HttpRequest req) => Signed(req, state, (ctx, b) =>
         {
             Account? a;
             lock (state.Gate) a = state.FindByName(Api.Str(b, "username").Trim());
@@ -71,7 +71,7 @@ public static class Accounts
             return Api.Ok(null, "Doğrulama e-postası tekrar gönderildi.");
         }));
 
-        api.MapPost("/auth/login", (HttpContext ctx) => Signed(ctx, state, b =>
+        api.MapPost("/auth/login", (HttpRequest req) => Signed(req, state, (ctx, b) =>
         {
             Account? a;
             lock (state.Gate) a = state.FindByName(Api.Str(b, "username").Trim());
@@ -88,7 +88,7 @@ public static class Accounts
             });
         }));
 
-        api.MapPost("/auth/password/reset", (HttpContext ctx) => Signed(ctx, state, b =>
+        api.MapPost("/auth/password/reset", (HttpRequest req) => Signed(req, state, (ctx, b) =>
         {
             string email = Api.Str(b, "email").Trim(), username = Api.Str(b, "username").Trim();
             Account? a;
@@ -113,7 +113,7 @@ public static class Accounts
             }
         });
 
-        api.MapPost("/game/ticket", (HttpContext ctx) => Signed(ctx, state, b =>
+        api.MapPost("/game/ticket", (HttpRequest req) => Signed(req, state, (ctx, b) =>
         {
             var a = Api.User(ctx, state, realm, out _);
             if (a == null) return Api.Fail("session_expired", "Oturumun sona erdi. Lütfen tekrar giriş yap.", 401);
@@ -131,7 +131,7 @@ public static class Accounts
             PlayFiles.TryGetValue(name, out var bytes) ? Results.Bytes(bytes, "application/octet-stream") : Results.NotFound());
 
         // Tarayıcının bulduğu her şey oyunu kapatır ("detected").
-        api.MapPost("/arcguard/heartbeat", (HttpContext ctx) => Signed(ctx, state, b =>
+        api.MapPost("/arcguard/heartbeat", (HttpRequest req) => Signed(req, state, (ctx, b) =>
         {
             if (Api.User(ctx, state, realm, out var unauthorized) == null) return unauthorized!;
             var detected = b.TryGetProperty("detected", out var d) && d.ValueKind == JsonValueKind.Array && d.GetArrayLength() > 0;
@@ -146,10 +146,11 @@ public static class Accounts
     }
 
     // İmzalı POST: gövde okunur, imza tutmazsa ret.
-    private static async Task<IResult> Signed(HttpContext ctx, State state, Func<JsonElement, IResult> handle)
+    // (HttpContext → Task lambda'sı RequestDelegate sayılıp sonucu atılacağı için HttpRequest alınır.)
+    private static async Task<IResult> Signed(HttpRequest req, State state, Func<HttpContext, JsonElement, IResult> handle)
     {
-        var (raw, json) = await Api.Body(ctx);
-        return Api.CheckSignature(ctx, state, raw) ?? handle(json);
+        var (raw, json) = await Api.Body(req.HttpContext);
+        return Api.CheckSignature(req.HttpContext, state, raw) ?? handle(req.HttpContext, json);
     }
 
     // ".../api" kısmı: bağlantılar isteğin geldiği realm'e göre kurulur.

@@ -1,0 +1,123 @@
+using Torsario.Launcher.Models;
+using Torsario.Launcher.Services;
+
+namespace Torsario.Launcher.Tests;
+
+[Collection("api")]
+public class AccountTests
+{
+    private readonly StubApi _api;
+    public AccountTests(StubApi api) => _api = api;
+
+    // As App.xaml.cs builds it: home = archero realm, hero = hero2008 realm.
+    private ApiAuthService NewAuth() => new(_api.Http,
+        new AuthRealm { Code = "archero", ApiBaseUrl = _api.ApiBaseUrl, ApiHmacSecret = StubApi.Secret },
+        new AuthRealm { Code = "hero2008", ApiBaseUrl = _api.Hero2008ApiBaseUrl, ApiHmacSecret = StubApi.Secret });
+
+    private string LastLink(string user) => _api.State.Mails.Last(m => m.To == user + "@mail.test").Link;
+
+    private async Task<ApiAuthService> SignedInAsync(string user)
+    {
+        var auth = NewAuth();
+        await auth.RegisterAsync(user, user + "@mail.test", "Secret1", "Ada", "Lovelace");
+        await _api.Http.GetStringAsync(LastLink(user));
+        Assert.True((await auth.LoginAsync(user, "Secret1")).Success);
+        return auth;
+    }
+
+    [Fact]
+    public async Task RegisterVerifyAndSignIn()
+    {
+        var auth = NewAuth();
+        var reg = await auth.RegisterAsync("alice1", "alice1@mail.test", "Secret1", "Ada", "Lovelace");
+        Assert.True(reg.RequiresVerification, reg.Error);
+        Assert.False((await auth.RegisterAsync("ALICE1", "x@mail.test", "Secret1", "Ada", "Lovelace")).Success);
+
+        var unverified = await auth.LoginAsync("alice1", "Secret1");
+        Assert.True(unverified.RequiresVerification);
+        Assert.Null(auth.SessionToken);
+
+        var first = LastLink("alice1");
+        Assert.Equal("Doğrulama e-postası tekrar gönderildi.", await auth.ResendVerificationAsync("alice1", "alice1@mail.test"));
+        var resent = LastLink("alice1");
+        Assert.NotEqual(first, resent);
+        await _api.Http.GetStringAsync(resent);
+
+        Assert.Equal("Kullanıcı adı veya şifre hatalı.", (await auth.LoginAsync("alice1", "wrong")).Error);
+
+        // A clock two hours off: the stale_request answer re-signs once with the server's time.
+        ApiAuthService.ClockOffset = TimeSpan.FromHours(2);
+        var ok = await auth.LoginAsync("alice1", "Secret1");
+        Assert.True(ok.Success);
+        Assert.True(ApiAuthService.ClockOffset.Duration() < TimeSpan.FromMinutes(1));
+        Assert.Equal("alice1@mail.test", ok.Account.Email);
+        Assert.Equal(0, ok.Account.Hero2008UserType);
+        Assert.NotNull(auth.SessionToken);
+        Assert.NotNull(auth.Hero2008Token);
+    }
+
+    [Fact]
+    public async Task PasswordResetLinkSetsNewPassword()
+    {
+        var auth = await SignedInAsync("bob22");
+        Assert.StartsWith("E-postana şifre sıfırlama", await auth.RequestPasswordResetAsync("bob22@mail.test"));
+        await _api.Http.GetStringAsync(LastLink("bob22") + "&password=NewPass9");
+        Assert.False((await auth.LoginAsync("bob22", "Secret1")).Success);
+        Assert.True((await auth.LoginAsync("bob22", "NewPass9")).Success);
+    }
+
+    [Fact]
+    public async Task RestoredSessionTicketDownloadsAndHeartbeat()
+    {
+        var first = await SignedInAsync("carol3");
+        var auth = NewAuth();
+        auth.RestoreSession(first.SessionToken, first.Hero2008Token);
+
+        var t = await auth.GetPlayTicketAsync("tr");
+        Assert.Null(t.RefusedCode);
+        Assert.True(t.Required && t.Ticket != null);
+        Assert.Null(await auth.DownloadPlayDllAsync(t.DllUrl!, new string('0', 64)));
+        var dll = await auth.DownloadPlayDllAsync(t.DllUrl!, t.DllSha256!);
+        Assert.True(File.Exists(dll));
+        Assert.False(await auth.DownloadWebView2LoaderAsync(t.WV2LoaderUrl!, t.DllSha256!, dll!));
+        Assert.True(await auth.DownloadWebView2LoaderAsync(t.WV2LoaderUrl!, t.WV2LoaderSha256!, dll!));
+        Assert.True(File.Exists(Path.Combine(Path.GetDirectoryName(dll)!, "WebView2Loader.dll")));
+
+        var beat = await auth.PostHeartbeatAsync("hero2008", 42, "running", 1, auth.Hero2008Token!);
+        Assert.Equal((TorsarioApi.Accounts.HeartbeatInterval, (string?)null), (beat.Interval, beat.Kick));
+        var hit = new ArcGuardScanner.Hit("cheat.exe", "Cheat");
+        Assert.Equal("detected", (await auth.PostHeartbeatAsync("hero2008", 42, "running", 2, auth.Hero2008Token!, new[] { hit })).Kick);
+
+        // Maintenance: the reader sees it and the ticket is refused.
+        var reader = new Hero2008MaintenanceReader(_api.Http, _api.Hero2008ApiBaseUrl);
+        TorsarioApi.Accounts.Maintenance["hero2008"] = "Bakım 10 dakika sürecek.";
+        try
+        {
+            Assert.True(await reader.IsOnAsync());
+            Assert.Equal("Bakım 10 dakika sürecek.", Hero2008MaintenanceReader.DisplayMessage(reader.Last));
+            Assert.Equal("maintenance", (await auth.GetPlayTicketAsync()).RefusedCode);
+        }
+        finally { TorsarioApi.Accounts.Maintenance.Remove("hero2008"); }
+        Assert.False(await reader.IsOnAsync());
+    }
+
+    [Fact]
+    public async Task SecondSignInEndsTheFirstWithNotice()
+    {
+        var first = await SignedInAsync("dave4");
+        var second = NewAuth();
+        Assert.True((await second.LoginAsync("dave4", "Secret1")).Success);
+
+        SessionNotice.Info? got = null;
+        void OnNotice(SessionNotice.Info i) => got = i;
+        SessionNotice.Received += OnNotice;
+        try
+        {
+            var t = await first.GetPlayTicketAsync();
+            Assert.Equal("session_expired", t.RefusedCode);
+        }
+        finally { SessionNotice.Received -= OnNotice; }
+        Assert.Equal(("other_login", "dave4"), (got?.Kind, got?.Account));
+        Assert.Null((await second.GetPlayTicketAsync()).RefusedCode);
+    }
+}
