@@ -40,9 +40,10 @@ public sealed class ApiAuthService : IAuthService
         Hero2008Token = hero2008Token;
     }
 
-    /// <summary>Ana realm'e oturum jetonuyla çağrı; POST'lar imzalanır.</summary>
+    /// <summary>Hesap çağrıları (referans, Discord, destek): hero2008 realm'ine Hero 2008 jetonuyla;
+    /// bu servisler yalnız o realm varken kurulur ve oturumu Hero2008Token'dan anlar. POST'lar imzalanır.</summary>
     public Task<ApiCallResult> SendApiAsync(HttpMethod method, string path, object? body, CancellationToken ct)
-        => SendAsync(_home, method, path, body, SessionToken, ct);
+        => SendAsync(_hero ?? _home, method, path, body, Hero2008Token, ct);
 
     private async Task<ApiCallResult> SendAsync(AuthRealm realm, HttpMethod method, string path, object? body, string? token, CancellationToken ct)
     {
