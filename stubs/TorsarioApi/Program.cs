@@ -15,13 +15,14 @@ public static class Program
             Args = args,
             ContentRootPath = AppContext.BaseDirectory,
         });
-        builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:5080");
+        builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:5080;http://127.0.0.1:65012");
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
 
         var state = new State(
             builder.Configuration["Secret"] ?? "torsario-dev-secret",
             builder.Configuration["Games"] ?? Path.Combine(AppContext.BaseDirectory, "games"));
         builder.Services.AddSingleton(state);
+        builder.Services.AddHostedService<VoiceRelay>();
         var app = builder.Build();
 
         // Two realms on one host: the portal ("archero") and Hero 2008, each with its own sessions.
@@ -29,7 +30,10 @@ public static class Program
         {
             var api = app.MapGroup(prefix);
             Accounts.Map(api, state, realm);
+            Social.Map(api, state, realm);
+            Community.Map(api, state, realm);
         }
+        VoicePage.Map(app, state);
         return app;
     }
 }
