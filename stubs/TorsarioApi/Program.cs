@@ -15,13 +15,14 @@ public static class Program
             Args = args,
             ContentRootPath = AppContext.BaseDirectory,
         });
-        builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:5080");
+        builder.WebHost.UseUrls(builder.Configuration["urls"] ?? "http://127.0.0.1:5080;http://127.0.0.1:65012");
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
 
         var state = new State(
             builder.Configuration["Secret"] ?? "torsario-dev-secret",
             builder.Configuration["Games"] ?? Path.Combine(AppContext.BaseDirectory, "games"));
         builder.Services.AddSingleton(state);
+        builder.Services.AddHostedService<VoiceRelay>();
         var app = builder.Build();
 
         // Two realms on one host: the portal ("archero") and Hero 2008, each with its own sessions.
@@ -29,12 +30,18 @@ public static class Program
         {
             var api = app.MapGroup(prefix);
             Accounts.Map(api, state, realm);
+<<<<<<< HEAD
             Referral.Map(api, state, realm);
             Support.Map(api, state, realm);
             DiscordLink.Map(api, state, realm);
             LauncherRelease.Map(api, state, realm);
+=======
+            Social.Map(api, state, realm);
+            Community.Map(api, state, realm);
+>>>>>>> wt-D
         }
         GameContent.Map(app, state);
+        VoicePage.Map(app, state);
         return app;
     }
 }
