@@ -30,15 +30,12 @@ public static class Program
         {
             var api = app.MapGroup(prefix);
             Accounts.Map(api, state, realm);
-<<<<<<< HEAD
             Referral.Map(api, state, realm);
             Support.Map(api, state, realm);
             DiscordLink.Map(api, state, realm);
             LauncherRelease.Map(api, state, realm);
-=======
             Social.Map(api, state, realm);
             Community.Map(api, state, realm);
->>>>>>> wt-D
         }
         GameContent.Map(app, state);
         VoicePage.Map(app, state);
