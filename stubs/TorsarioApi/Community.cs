@@ -85,7 +85,7 @@ public static class Community
         void MapGet(string path, Func<HttpContext, Account, Character, IResult> f) =>
             g.MapGet(path, (HttpContext ctx) => Social.Act(ctx, state, realm, (me, ch) => f(ctx, me, ch)));
         void MapPost(string path, Func<Account, Character, JsonElement, IResult> f) =>
-            g.MapPost(path, async (HttpContext ctx) => await Social.ActBody(ctx, state, realm, f));
+            Social.Post(g, path, state, realm, f);
         static long Q(HttpContext ctx, string name) => long.TryParse(ctx.Request.Query[name], out var v) ? v : 0;
         static string Clean(JsonElement b, string name, int max) => Api.Str(b, name).Trim() is var s && s.Length <= max ? s : "";
         static IResult NotFound() => Api.Fail("not_found", "Bulunamadı.");

@@ -84,17 +84,17 @@ public static class Social
                 }).ToList(),
             })));
 
-        api.MapPost("/social/friends/add", async (HttpContext ctx) => await ActBody(ctx, state, realm, (me, ch, body) =>
+        Post(api, "/social/friends/add", state, realm, (me, ch, body) =>
         {
             var other = data.Chars.FirstOrDefault(c => c.Id == Api.Long(body, "id"));
             if (other == null) return Api.Fail("not_found", "Karakter bulunamadı.");
             if (other.AccountId == me.Id) return Api.Fail("self", "Kendini arkadaş ekleyemezsin.");
             FriendsOf(data, ch.Id).Add(other.Id);
             return Api.Ok();
-        }));
+        });
 
-        api.MapPost("/social/friends/remove", async (HttpContext ctx) => await ActBody(ctx, state, realm, (me, ch, body) =>
-            FriendsOf(data, ch.Id).Remove((int)Api.Long(body, "id")) ? Api.Ok() : Api.Fail("not_friend", "Arkadaş listende değil.")));
+        Post(api, "/social/friends/remove", state, realm, (me, ch, body) =>
+            FriendsOf(data, ch.Id).Remove((int)Api.Long(body, "id")) ? Api.Ok() : Api.Fail("not_friend", "Arkadaş listende değil."));
 
         api.MapGet("/social/conversations", (HttpContext ctx) => Act(ctx, state, realm, (me, ch) =>
         {
@@ -110,13 +110,13 @@ public static class Social
             return Api.Ok(new { conversations = list });
         }));
 
-        api.MapPost("/social/conversations/delete", async (HttpContext ctx) => await ActBody(ctx, state, realm, (me, ch, body) =>
+        Post(api, "/social/conversations/delete", state, realm, (me, ch, body) =>
         {
             var with = (int)Api.Long(body, "with_id");
             data.DeletedUpTo[(ch.Id, with)] = data.Messages.Where(m => Peer(m, ch.Id) == with && (m.From == ch.Id || m.To == ch.Id))
                 .Select(m => m.Id).DefaultIfEmpty(0).Max();
             return Api.Ok();
-        }));
+        });
 
         api.MapGet("/social/messages", (HttpContext ctx, int with_id, long since_id) => Act(ctx, state, realm, (me, ch) =>
         {
@@ -133,7 +133,7 @@ public static class Social
             });
         }));
 
-        api.MapPost("/social/messages/send", async (HttpContext ctx) => await ActBody(ctx, state, realm, (me, ch, body) =>
+        Post(api, "/social/messages/send", state, realm, (me, ch, body) =>
         {
             var to = data.Chars.FirstOrDefault(c => c.Id == Api.Long(body, "to_id"));
             var text = Api.Str(body, "body").Trim();
@@ -141,7 +141,7 @@ public static class Social
             if (text.Length == 0 || text.Length > 1000) return Api.Fail("bad_body", "Mesaj boş ya da çok uzun.");
             data.Messages.Add(new DirectMessage(state.NextId(), ch.Id, to.Id, text, DateTime.UtcNow));
             return Api.Ok();
-        }));
+        });
 
         // Ortak bakiye hesap başınadır; bu stand-in'de transfer bekleme süresi yoktur (cooldown 0).
         api.MapGet("/social/cash", (HttpContext ctx) => Act(ctx, state, realm, (me, _) =>
@@ -224,6 +224,13 @@ public static class Social
             data.LastChar[me.Id] = ch.Id;
             return f(me, ch);
         }
+    }
+
+    /// <summary>Maps a POST whose JSON body is handled for the signed-in account and its acting character.</summary>
+    public static void Post(RouteGroupBuilder g, string path, State state, string realm, Func<Account, Character, JsonElement, IResult> f)
+    {
+        Func<HttpContext, Task<IResult>> handler = ctx => ActBody(ctx, state, realm, f);
+        g.MapPost(path, handler);
     }
 
     public static async Task<IResult> ActBody(HttpContext ctx, State state, string realm, Func<Account, Character, JsonElement, IResult> f)
