@@ -11,9 +11,9 @@ public sealed class SocialTests(StubApi api)
     {
         var user = "u" + Guid.NewGuid().ToString("N")[..8];
         var auth = new ApiAuthService(api.Http, new AuthRealm { Code = "archero", ApiBaseUrl = api.ApiBaseUrl, ApiHmacSecret = StubApi.Secret }, null);
-        var acc = new TorsarioApi.Account { Id = api.State.NextId(), Username = user, Verified = true };
-        lock (api.State.Gate) api.State.Accounts[acc.Id] = acc;
-        auth.RestoreSession(api.State.StartSession(acc, "archero"), null);
+        await auth.RegisterAsync(user, user + "@example.test", "Parola123!", "Ad", "Soyad");
+        await api.Http.GetAsync(api.State.Mails.Last(m => m.To == user + "@example.test").Link);
+        Assert.True((await auth.LoginAsync(user, "Parola123!")).Success);
         var social = new SocialService(api.Http, api.ApiBaseUrl, () => auth.SessionToken, StubApi.Secret)
         {
             Enabled = () => !string.IsNullOrEmpty(auth.SessionToken),
