@@ -1,8 +1,8 @@
 // Stand-in for the Torsario Games API: the social endpoints SocialService calls (/social/*: characters,
-// search, friends, 1-to-1 messages, B-Cash and signed transfers, equipment) plus /maintenance and
-// /patchnotes. In memory; each account gets its characters on first use. Maintenance and patch notes
-// are read from the games folder: <Games>/<game>/maintenance (present = on; its text is the message)
-// and <Games>/<game>/patchnotes/<id>.txt (first line = title, rest = text; <id>.en.txt for English).
+// search, friends, 1-to-1 messages, B-Cash and signed transfers, equipment) plus /patchnotes
+// (/maintenance is in Accounts.cs). In memory; each account gets its characters on first use. Patch notes
+// are read from the games folder: <Games>/<game>/patchnotes/<id>.txt (first line = title, rest = text;
+// <id>.en.txt for English).
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -183,12 +183,6 @@ public static class Social
                 }).ToList(),
             });
         }));
-
-        api.MapGet("/maintenance", (string? game) =>
-        {
-            var file = Path.Combine(state.GamesDir, SafeName(game), "maintenance");
-            return Api.Ok(new { on = File.Exists(file), message = File.Exists(file) ? File.ReadAllText(file).Trim() : "" });
-        });
 
         api.MapGet("/patchnotes", (string? game, long? id, string? lang) =>
         {

@@ -79,7 +79,7 @@ public sealed class SocialTests(StubApi api)
         Assert.Equal("Yeni harita.", await a.GetPatchTextAsync(game, 2));
 
         Assert.False(await a.GetMaintenanceAsync(game));
-        File.WriteAllText(Path.Combine(api.GamesDir, game, "maintenance"), "Bakım");
+        TorsarioApi.Accounts.Maintenance[game] = "Bakım";
         Assert.True(await a.GetMaintenanceAsync(game));
     }
 
