@@ -203,7 +203,7 @@ public static class Social
 
     /// <summary>
     /// Runs <paramref name="f"/> under the state lock for the signed-in account and its acting character
-    /// (char_id of the request, else the account's first character). Characters are created on first use.
+    /// (char_id of the request when it is one of the account's, else its first character). Characters are created on first use.
     /// </summary>
     public static IResult Act(HttpContext ctx, State state, string realm, Func<Account, Character, IResult> f)
     {
@@ -213,8 +213,8 @@ public static class Social
         lock (state.Gate)
         {
             var mine = CharactersOf(state, data, me);
-            var ch = int.TryParse(ctx.Request.Query["char_id"], out var cid) && cid > 0 ? mine.FirstOrDefault(c => c.Id == cid) : mine[0];
-            if (ch == null) return Api.Fail("bad_char", "Bu karakter senin değil.");
+            // Başka hesabın karakteri (ör. hesap değişiminden kalan char_id) yerine hesabın ilk karakteri kullanılır.
+            var ch = mine.FirstOrDefault(c => c.Id.ToString() == ctx.Request.Query["char_id"]) ?? mine[0];
             data.LastChar[me.Id] = ch.Id;
             return f(me, ch);
         }
