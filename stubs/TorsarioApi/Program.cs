@@ -39,6 +39,7 @@ public static class Program
             LauncherRelease.Map(api, state, realm);
         }
         VoicePage.Map(app, state);
+        GameContent.Map(app, state);
         return app;
     }
 }
