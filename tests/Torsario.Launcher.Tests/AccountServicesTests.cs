@@ -10,25 +10,11 @@ public class AccountServicesTests
     private readonly StubApi _api;
     public AccountServicesTests(StubApi api) => _api = api;
 
-    // Registered, verified through the mailed link, signed in — as the launcher does it.
-    private async Task<(ApiAuthService Auth, string User)> SignedInAsync()
-    {
-        var user = "u" + Guid.NewGuid().ToString("N")[..10];
-        var auth = new ApiAuthService(_api.Http,
-            new AuthRealm { Code = "archero", ApiBaseUrl = _api.ApiBaseUrl, ApiHmacSecret = StubApi.Secret },
-            new AuthRealm { Code = "hero2008", ApiBaseUrl = _api.Hero2008ApiBaseUrl, ApiHmacSecret = StubApi.Secret });
-        await auth.RegisterAsync(user, user + "@example.test", "Gizli-Parola1", "Ada", "Kaya");
-        var link = _api.State.Mails.Last(m => m.To == user + "@example.test").Link;
-        (await _api.Http.GetAsync(link)).EnsureSuccessStatusCode();
-        Assert.True((await auth.LoginAsync(user, "Gizli-Parola1")).Success);
-        return (auth, user);
-    }
-
     [Fact]
     public async Task ReferralShowsOwnCodeAndAttachesAnotherOnce()
     {
-        var (a, _) = await SignedInAsync();
-        var (b, _) = await SignedInAsync();
+        var a = await _api.SignedInAsync();
+        var b = await _api.SignedInAsync();
         var ra = new ReferralService(a);
         var rb = new ReferralService(b);
 
@@ -52,7 +38,8 @@ public class AccountServicesTests
     [Fact]
     public async Task SupportTicketRoundTripCountsUnreadRepliesUntilRead()
     {
-        var (auth, user) = await SignedInAsync();
+        var user = "u" + Guid.NewGuid().ToString("N")[..10];
+        var auth = await _api.SignedInAsync(user);
         var vm = new SupportViewModel(new SupportService(auth), () => true);
 
         vm.InputText = "Oyun açılmıyor.";
@@ -77,7 +64,8 @@ public class AccountServicesTests
     [Fact]
     public async Task DiscordLinksThroughTheOpenedUrlAndUnlinks()
     {
-        var (auth, user) = await SignedInAsync();
+        var user = "u" + Guid.NewGuid().ToString("N")[..10];
+        var auth = await _api.SignedInAsync(user);
         var discord = new DiscordLinkService(auth);
         Assert.Equal(new DiscordLinkState(true, false, ""), await discord.GetStatusAsync());
 

@@ -9,26 +9,10 @@ public class AccountTests
     private readonly StubApi _api;
     public AccountTests(StubApi api) => _api = api;
 
-    // As App.xaml.cs builds it: home = archero realm, hero = hero2008 realm.
-    private ApiAuthService NewAuth() => new(_api.Http,
-        new AuthRealm { Code = "archero", ApiBaseUrl = _api.ApiBaseUrl, ApiHmacSecret = StubApi.Secret },
-        new AuthRealm { Code = "hero2008", ApiBaseUrl = _api.Hero2008ApiBaseUrl, ApiHmacSecret = StubApi.Secret });
-
-    private string LastLink(string user) => _api.State.Mails.Last(m => m.To == user + "@mail.test").Link;
-
-    private async Task<ApiAuthService> SignedInAsync(string user)
-    {
-        var auth = NewAuth();
-        await auth.RegisterAsync(user, user + "@mail.test", "Secret1", "Ada", "Lovelace");
-        await _api.Http.GetStringAsync(LastLink(user));
-        Assert.True((await auth.LoginAsync(user, "Secret1")).Success);
-        return auth;
-    }
-
     [Fact]
     public async Task RegisterVerifyAndSignIn()
     {
-        var auth = NewAuth();
+        var auth = _api.NewAuth();
         var reg = await auth.RegisterAsync("alice1", "alice1@mail.test", "Secret1", "Ada", "Lovelace");
         Assert.True(reg.RequiresVerification, reg.Error);
         Assert.False((await auth.RegisterAsync("ALICE1", "x@mail.test", "Secret1", "Ada", "Lovelace")).Success);
@@ -37,9 +21,9 @@ public class AccountTests
         Assert.True(unverified.RequiresVerification);
         Assert.Null(auth.SessionToken);
 
-        var first = LastLink("alice1");
+        var first = _api.LastLink("alice1");
         Assert.Equal("Doğrulama e-postası tekrar gönderildi.", await auth.ResendVerificationAsync("alice1", "alice1@mail.test"));
-        var resent = LastLink("alice1");
+        var resent = _api.LastLink("alice1");
         Assert.NotEqual(first, resent);
         await _api.Http.GetStringAsync(resent);
 
@@ -59,9 +43,9 @@ public class AccountTests
     [Fact]
     public async Task PasswordResetLinkSetsNewPassword()
     {
-        var auth = await SignedInAsync("bob22");
+        var auth = await _api.SignedInAsync("bob22");
         Assert.StartsWith("E-postana şifre sıfırlama", await auth.RequestPasswordResetAsync("bob22@mail.test"));
-        await _api.Http.GetStringAsync(LastLink("bob22") + "&password=NewPass9");
+        await _api.Http.GetStringAsync(_api.LastLink("bob22") + "&password=NewPass9");
         Assert.False((await auth.LoginAsync("bob22", "Secret1")).Success);
         Assert.True((await auth.LoginAsync("bob22", "NewPass9")).Success);
     }
@@ -69,8 +53,8 @@ public class AccountTests
     [Fact]
     public async Task RestoredSessionTicketDownloadsAndHeartbeat()
     {
-        var first = await SignedInAsync("carol3");
-        var auth = NewAuth();
+        var first = await _api.SignedInAsync("carol3");
+        var auth = _api.NewAuth();
         auth.RestoreSession(first.SessionToken, first.Hero2008Token);
 
         var t = await auth.GetPlayTicketAsync("tr");
@@ -104,8 +88,8 @@ public class AccountTests
     [Fact]
     public async Task SecondSignInEndsTheFirstWithNotice()
     {
-        var first = await SignedInAsync("dave4");
-        var second = NewAuth();
+        var first = await _api.SignedInAsync("dave4");
+        var second = _api.NewAuth();
         Assert.True((await second.LoginAsync("dave4", "Secret1")).Success);
 
         SessionNotice.Info? got = null;

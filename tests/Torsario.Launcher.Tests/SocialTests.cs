@@ -9,11 +9,7 @@ public sealed class SocialTests(StubApi api)
     /// <summary>A new account signed in on the stand-in, and SocialService built as App builds it, on its first character.</summary>
     private async Task<(ApiAuthService Auth, SocialService Social)> SignIn()
     {
-        var user = "u" + Guid.NewGuid().ToString("N")[..8];
-        var auth = new ApiAuthService(api.Http, new AuthRealm { Code = "archero", ApiBaseUrl = api.ApiBaseUrl, ApiHmacSecret = StubApi.Secret }, null);
-        await auth.RegisterAsync(user, user + "@example.test", "Parola123!", "Ad", "Soyad");
-        await api.Http.GetAsync(api.State.Mails.Last(m => m.To == user + "@example.test").Link);
-        Assert.True((await auth.LoginAsync(user, "Parola123!")).Success);
+        var auth = await api.SignedInAsync();
         var social = new SocialService(api.Http, api.ApiBaseUrl, () => auth.SessionToken, StubApi.Secret)
         {
             Enabled = () => !string.IsNullOrEmpty(auth.SessionToken),
