@@ -1,6 +1,7 @@
 // Stand-in for the Torsario Games API: an in-memory ASP.NET Core minimal API that answers the
 // launcher's calls for running and testing it here. Not the real server; no persistence.
-//   dotnet run --project stubs/TorsarioApi [--urls http://127.0.0.1:5080] [--Games <folder>] [--Secret <hmac secret>]
+//   dotnet run --project stubs/TorsarioApi [--urls "http://127.0.0.1:5080;http://127.0.0.1:65012"] [--Games <folder>]
+//     [--Secret <hmac secret>] [--VoicePort 65011 (0 = no voice relay)]
 namespace TorsarioApi;
 
 public static class Program
@@ -32,9 +33,13 @@ public static class Program
             Accounts.Map(api, state, realm);
             Social.Map(api, state, realm);
             Community.Map(api, state, realm);
+            Referral.Map(api, state, realm);
+            Support.Map(api, state, realm);
+            DiscordLink.Map(api, state, realm);
+            LauncherRelease.Map(api, state, realm);
         }
-        GameContent.Map(app, state);
         VoicePage.Map(app, state);
+        GameContent.Map(app, state);
         return app;
     }
 }
