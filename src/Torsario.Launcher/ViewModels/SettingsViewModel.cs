@@ -287,8 +287,7 @@ public sealed class SettingsViewModel : ObservableObject
         OnPropertyChanged(name);
     }
 
-    // App.xaml.cs henüz derlemede değil (NotYetInBuild); girdiğinde gövde: App.SwitchLanguage(language);
-    private static void SwitchLanguage(string language) { }
+    private static void SwitchLanguage(string language) => App.SwitchLanguage(language);
 
     /// <summary>Windows başlangıcında çalıştırma: HKCU\…\Run kaydı eklenir / silinir.</summary>
     private static void ApplyRunAtStartup(bool on)

@@ -83,8 +83,16 @@ namespace Torsario.Launcher.Services
             if (_window.IsVisible) dlg.Owner = _window;
             else dlg.WindowStartupLocation = WindowStartupLocation.CenterScreen;
             dlg.ShowDialog();
-            if (dlg.Choice == ExitChoice.Exit) ExitApp();
+            if (dlg.Choice == ExitChoice.Exit) Quit();
             else if (dlg.Choice == ExitChoice.Logout) _onSignOut();
+        }
+
+        // Kullanıcının çıkışı: ArcGuard'ın koruduğu oyun açıksa önce sorulur.
+        private void Quit()
+        {
+            if (!GameRunningGuard.ConfirmExit()) return;
+            ArcGuardHeartbeat.SetLauncherExitReason("user_quit");
+            ExitApp();
         }
 
         private void ShowMenu()
@@ -95,7 +103,7 @@ namespace Torsario.Launcher.Services
                 try { _menu?.Close(); } catch { }
                 _menu = new TrayMenuWindow(ShowLauncher,
                     () => { ShowLauncher(); _onSettings(); },
-                    _onSignOut, ExitApp, _isSignedIn(), pos.X, pos.Y,
+                    _onSignOut, Quit, _isSignedIn(), pos.X, pos.Y,
                     () => { ShowLauncher(); _onSupport(); });
                 _menu.Show();
                 _menu.Activate();
