@@ -157,10 +157,10 @@ public static class Social
                 var amount = Api.Long(body, "amount");
                 var nonce = Api.Str(body, "nonce");
                 if (to == null) return Api.Fail("not_found", "Alıcı bulunamadı.");
-                if (to.AccountId == me.Id) return Api.Fail("self_transfer", "Kendine gönderemezsin.");
-                if (amount <= 0) return Api.Fail("bad_amount", "Geçersiz miktar.");
+                if (to.AccountId == me.Id) return Api.Fail("cash_self", "Kendine gönderemezsin.");
+                if (amount <= 0) return Api.Fail("amount_too_low", "Geçersiz miktar.");
                 if (nonce.Length == 0 || !data.Nonces.Add(nonce)) return Api.Fail("replay", "Bu istek zaten işlendi.");
-                if (Balance(data, me.Id) < amount) return Api.Fail("insufficient", "Bakiye yetersiz.");
+                if (Balance(data, me.Id) < amount) return Api.Fail("insufficient_cash", "Bakiye yetersiz.");
                 data.Cash[me.Id] = Balance(data, me.Id) - amount;
                 data.Cash[to.AccountId] = Balance(data, to.AccountId) + amount;
                 return Api.Ok(new { sent = amount });

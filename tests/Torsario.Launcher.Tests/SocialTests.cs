@@ -50,9 +50,9 @@ public sealed class SocialTests(StubApi api)
         Assert.Equal(start - 100, (await a.GetCashAsync()).Balance);
         Assert.Equal(start + 100, (await b.GetCashAsync()).Balance);
 
-        Assert.Equal("insufficient", (await a.SendCashAsync(b.ActiveCharId, start)).Msg);
+        Assert.Equal("insufficient_cash", (await a.SendCashAsync(b.ActiveCharId, start)).Msg);
         var myOther = (await a.GetCharactersAsync())[1];
-        Assert.Equal("self_transfer", (await a.SendCashAsync(myOther.Id, 1)).Msg);
+        Assert.Equal("cash_self", (await a.SendCashAsync(myOther.Id, 1)).Msg);
     }
 
     [Fact]

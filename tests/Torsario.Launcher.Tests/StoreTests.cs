@@ -3,7 +3,8 @@ using Torsario.Launcher.Services;
 
 namespace Torsario.Launcher.Tests;
 
-/// <summary>The AppData stores that sign-in, saved accounts, referrals and settings rest on.</summary>
+/// <summary>The AppData stores that sign-in, saved accounts, referrals and Hero 2008 options rest on.</summary>
+[Collection("settings")]
 public sealed class StoreTests
 {
     private static readonly Account Player = new() { Id = 7, Username = "Kartal", Email = "k@example.test", UserType = 5, Hero2008UserType = 0 };
@@ -49,19 +50,6 @@ public sealed class StoreTests
 
         File.WriteAllText(file, "{\"eski\":{\"Code\":\"ZZZZ2345\",\"SavedUtc\":\"2020-01-01T00:00:00Z\"}}");
         Assert.Null(store.Get("eski"));
-    }
-
-    [Fact]
-    public void UserSettingsSurviveAReload()
-    {
-        var store = new UserSettingsStore();
-        store.Current.Language = "English";
-        store.Current.PushToTalkKey = "F9";
-        store.Current.CloseToTray = false;
-        store.Save();
-
-        var again = new UserSettingsStore().Current;
-        Assert.Equal(("English", "F9", false), (again.Language, again.PushToTalkKey, again.CloseToTray));
     }
 
     [Fact]
