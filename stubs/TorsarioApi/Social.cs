@@ -1,8 +1,8 @@
 // Stand-in for the Torsario Games API: the social endpoints SocialService calls (/social/*: characters,
-// search, friends, 1-to-1 messages, B-Cash and signed transfers, equipment) plus /maintenance and
-// /patchnotes. In memory; each account gets its characters on first use. Maintenance and patch notes
-// are read from the games folder: <Games>/<game>/maintenance (present = on; its text is the message)
-// and <Games>/<game>/patchnotes/<id>.txt (first line = title, rest = text; <id>.en.txt for English).
+// search, friends, 1-to-1 messages, B-Cash and signed transfers, equipment) plus /patchnotes
+// (/maintenance is in Accounts.cs). In memory; each account gets its characters on first use. Patch notes
+// are read from the games folder: <Games>/<game>/patchnotes/<id>.txt (first line = title, rest = text;
+// <id>.en.txt for English).
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
@@ -84,17 +84,17 @@ public static class Social
                 }).ToList(),
             })));
 
-        api.MapPost("/social/friends/add", async (HttpContext ctx) => await ActBody(ctx, state, realm, (me, ch, body) =>
+        Post(api, "/social/friends/add", state, realm, (me, ch, body) =>
         {
             var other = data.Chars.FirstOrDefault(c => c.Id == Api.Long(body, "id"));
             if (other == null) return Api.Fail("not_found", "Karakter bulunamadı.");
             if (other.AccountId == me.Id) return Api.Fail("self", "Kendini arkadaş ekleyemezsin.");
             FriendsOf(data, ch.Id).Add(other.Id);
             return Api.Ok();
-        }));
+        });
 
-        api.MapPost("/social/friends/remove", async (HttpContext ctx) => await ActBody(ctx, state, realm, (me, ch, body) =>
-            FriendsOf(data, ch.Id).Remove((int)Api.Long(body, "id")) ? Api.Ok() : Api.Fail("not_friend", "Arkadaş listende değil.")));
+        Post(api, "/social/friends/remove", state, realm, (me, ch, body) =>
+            FriendsOf(data, ch.Id).Remove((int)Api.Long(body, "id")) ? Api.Ok() : Api.Fail("not_friend", "Arkadaş listende değil."));
 
         api.MapGet("/social/conversations", (HttpContext ctx) => Act(ctx, state, realm, (me, ch) =>
         {
@@ -110,13 +110,13 @@ public static class Social
             return Api.Ok(new { conversations = list });
         }));
 
-        api.MapPost("/social/conversations/delete", async (HttpContext ctx) => await ActBody(ctx, state, realm, (me, ch, body) =>
+        Post(api, "/social/conversations/delete", state, realm, (me, ch, body) =>
         {
             var with = (int)Api.Long(body, "with_id");
             data.DeletedUpTo[(ch.Id, with)] = data.Messages.Where(m => Peer(m, ch.Id) == with && (m.From == ch.Id || m.To == ch.Id))
                 .Select(m => m.Id).DefaultIfEmpty(0).Max();
             return Api.Ok();
-        }));
+        });
 
         api.MapGet("/social/messages", (HttpContext ctx, int with_id, long since_id) => Act(ctx, state, realm, (me, ch) =>
         {
@@ -133,7 +133,7 @@ public static class Social
             });
         }));
 
-        api.MapPost("/social/messages/send", async (HttpContext ctx) => await ActBody(ctx, state, realm, (me, ch, body) =>
+        Post(api, "/social/messages/send", state, realm, (me, ch, body) =>
         {
             var to = data.Chars.FirstOrDefault(c => c.Id == Api.Long(body, "to_id"));
             var text = Api.Str(body, "body").Trim();
@@ -141,7 +141,7 @@ public static class Social
             if (text.Length == 0 || text.Length > 1000) return Api.Fail("bad_body", "Mesaj boş ya da çok uzun.");
             data.Messages.Add(new DirectMessage(state.NextId(), ch.Id, to.Id, text, DateTime.UtcNow));
             return Api.Ok();
-        }));
+        });
 
         // Ortak bakiye hesap başınadır; bu stand-in'de transfer bekleme süresi yoktur (cooldown 0).
         api.MapGet("/social/cash", (HttpContext ctx) => Act(ctx, state, realm, (me, _) =>
@@ -157,10 +157,10 @@ public static class Social
                 var amount = Api.Long(body, "amount");
                 var nonce = Api.Str(body, "nonce");
                 if (to == null) return Api.Fail("not_found", "Alıcı bulunamadı.");
-                if (to.AccountId == me.Id) return Api.Fail("self_transfer", "Kendine gönderemezsin.");
-                if (amount <= 0) return Api.Fail("bad_amount", "Geçersiz miktar.");
+                if (to.AccountId == me.Id) return Api.Fail("cash_self", "Kendine gönderemezsin.");
+                if (amount <= 0) return Api.Fail("amount_too_low", "Geçersiz miktar.");
                 if (nonce.Length == 0 || !data.Nonces.Add(nonce)) return Api.Fail("replay", "Bu istek zaten işlendi.");
-                if (Balance(data, me.Id) < amount) return Api.Fail("insufficient", "Bakiye yetersiz.");
+                if (Balance(data, me.Id) < amount) return Api.Fail("insufficient_cash", "Bakiye yetersiz.");
                 data.Cash[me.Id] = Balance(data, me.Id) - amount;
                 data.Cash[to.AccountId] = Balance(data, to.AccountId) + amount;
                 return Api.Ok(new { sent = amount });
@@ -184,12 +184,6 @@ public static class Social
             });
         }));
 
-        api.MapGet("/maintenance", (string? game) =>
-        {
-            var file = Path.Combine(state.GamesDir, SafeName(game), "maintenance");
-            return Api.Ok(new { on = File.Exists(file), message = File.Exists(file) ? File.ReadAllText(file).Trim() : "" });
-        });
-
         api.MapGet("/patchnotes", (string? game, long? id, string? lang) =>
         {
             var dir = Path.Combine(state.GamesDir, SafeName(game), "patchnotes");
@@ -209,7 +203,7 @@ public static class Social
 
     /// <summary>
     /// Runs <paramref name="f"/> under the state lock for the signed-in account and its acting character
-    /// (char_id of the request, else the account's first character). Characters are created on first use.
+    /// (char_id of the request when it is one of the account's, else its first character). Characters are created on first use.
     /// </summary>
     public static IResult Act(HttpContext ctx, State state, string realm, Func<Account, Character, IResult> f)
     {
@@ -219,11 +213,18 @@ public static class Social
         lock (state.Gate)
         {
             var mine = CharactersOf(state, data, me);
-            var ch = int.TryParse(ctx.Request.Query["char_id"], out var cid) && cid > 0 ? mine.FirstOrDefault(c => c.Id == cid) : mine[0];
-            if (ch == null) return Api.Fail("bad_char", "Bu karakter senin değil.");
+            // Başka hesabın karakteri (ör. hesap değişiminden kalan char_id) yerine hesabın ilk karakteri kullanılır.
+            var ch = mine.FirstOrDefault(c => c.Id.ToString() == ctx.Request.Query["char_id"]) ?? mine[0];
             data.LastChar[me.Id] = ch.Id;
             return f(me, ch);
         }
+    }
+
+    /// <summary>Maps a POST whose JSON body is handled for the signed-in account and its acting character.</summary>
+    public static void Post(RouteGroupBuilder g, string path, State state, string realm, Func<Account, Character, JsonElement, IResult> f)
+    {
+        Func<HttpContext, Task<IResult>> handler = ctx => ActBody(ctx, state, realm, f);
+        g.MapPost(path, handler);
     }
 
     public static async Task<IResult> ActBody(HttpContext ctx, State state, string realm, Func<Account, Character, JsonElement, IResult> f)
