@@ -31,20 +31,12 @@ public static class Program
         {
             var api = app.MapGroup(prefix);
             Accounts.Map(api, state, realm);
-<<<<<<< HEAD
-=======
             Social.Map(api, state, realm);
             Community.Map(api, state, realm);
->>>>>>> main
             Referral.Map(api, state, realm);
             Support.Map(api, state, realm);
             DiscordLink.Map(api, state, realm);
             LauncherRelease.Map(api, state, realm);
-<<<<<<< HEAD
-            Social.Map(api, state, realm);
-            Community.Map(api, state, realm);
-=======
->>>>>>> main
         }
         VoicePage.Map(app, state);
         GameContent.Map(app, state);
