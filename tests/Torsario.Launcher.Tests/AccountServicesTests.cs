@@ -33,6 +33,27 @@ public class AccountServicesTests
         Assert.Equal(1, (await ra.GetAsync())!.Count);
     }
 
+    [Fact]
+    public async Task PendingCodeFromRegistrationIsAttachedAtFirstSignInThenForgotten()
+    {
+        var owner = await new ReferralService(await _api.SignedInAsync()).GetAsync();
+        var user = "u" + Guid.NewGuid().ToString("N")[..10];
+        var pending = new PendingReferralStore(Path.Combine(TestEnv.TempDir(), "referral-pending.json"));
+        pending.Set(user, owner!.Code);                 // LoginViewModel keeps it at registration
+        var told = new List<string>();
+
+        var offline = new ApiAuthService(_api.Http, new AuthRealm { ApiBaseUrl = _api.ApiBaseUrl }, null);
+        offline.RestoreSession("ended-token", "ended-token");
+        await new ReferralViewModel(new ReferralService(offline), user, () => true, pending, (_, t) => told.Add(t)).StartAsync();
+        Assert.Equal(owner.Code, pending.Get(user));    // a retry keeps the code for the next sign-in
+
+        var vm = new ReferralViewModel(new ReferralService(await _api.SignedInAsync(user)), user, () => true, pending, (_, t) => told.Add(t));
+        await vm.StartAsync();
+        Assert.Null(pending.Get(user));
+        Assert.Contains(owner.Code, Assert.Single(told));
+        Assert.True(vm.HasCode);
+    }
+
     private static (ReferralAttachKind, string?) Kind(ReferralAttachResult r) => (r.Kind, r.Code);
 
     [Fact]
