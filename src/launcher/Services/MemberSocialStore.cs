@@ -19,20 +19,12 @@ namespace Torsario.Launcher.Services
                 "TorsarioGames", "Launcher");
             Directory.CreateDirectory(dir);
             _file = Path.Combine(dir, "members.json");
-            Load();
-        }
-
-        private void Load()
-        {
-            lock (_lock)
+            try
             {
-                try
-                {
-                    if (File.Exists(_file))
-                        _data = JsonSerializer.Deserialize<Data>(File.ReadAllText(_file), _jsonOpts) ?? new Data();
-                }
-                catch { _data = new Data(); }
+                if (File.Exists(_file) && JsonSerializer.Deserialize<Data>(File.ReadAllText(_file), _jsonOpts) is { } loaded)
+                    _data = loaded;
             }
+            catch { /* bozuk dosya — not / liste yok sayılır */ }
         }
 
         private void Save()
