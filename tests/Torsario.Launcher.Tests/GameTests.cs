@@ -159,4 +159,15 @@ public sealed class GameTests(StubApi api)
         Assert.Equal($"{dir}|t-1|XPROCESS 127.0.0.1 63002", File.ReadAllText(Path.Combine(dir, "out.txt")).Trim());
         Assert.Equal(1, started);
     }
+
+    [Fact, System.Runtime.Versioning.UnsupportedOSPlatform("windows")]
+    public void ScannerReportsADenyListedProcessOnce()
+    {
+        var exe = Path.Combine(TestEnv.TempDir(), "scanmem");
+        File.Copy("/bin/sleep", exe);
+        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        using var proc = System.Diagnostics.Process.Start(exe, "30");
+        try { Assert.Single(ArcGuardScanner.Scan(), h => h.Name == "scanmem"); }
+        finally { proc.Kill(); }
+    }
 }

@@ -69,4 +69,25 @@ public sealed class StoreTests
         Assert.Equal(("en", 2, 1000, 1024, 0.5), (back.Language, back.Sight, back.CameraSpeed, back.ScreenWidth, back.MasterVolume));
         Assert.Contains("KEEP=yes", File.ReadAllText(Hero2008Options.Path(dir)));
     }
+
+    [Fact]
+    public void SessionEpochClearsOldSessionsOnceAndKeepsTheAccountList()
+    {
+        var dir = TestEnv.LauncherData;
+        Directory.CreateDirectory(dir);
+        var session = Path.Combine(dir, "session.json");
+        File.WriteAllText(Path.Combine(dir, "session-epoch.txt"), "0");
+        File.WriteAllText(session, "{}");
+        File.WriteAllText(Path.Combine(dir, "accounts.json"), "[{\"Username\":\"Kartal\",\"Token\":\"t\",\"GameToken\":\"g\"}]");
+
+        SessionEpoch.Apply();
+        Assert.False(File.Exists(session));
+        var kept = Assert.Single(new SavedAccountsStore().Load());
+        Assert.Equal(("Kartal", null, null), (kept.Username, kept.Token, kept.GameToken));
+
+        File.WriteAllText(session, "{}");
+        SessionEpoch.Apply();                       // marker is current: nothing more is cleared
+        Assert.True(File.Exists(session));
+        File.Delete(session);
+    }
 }
