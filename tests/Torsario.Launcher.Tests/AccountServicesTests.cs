@@ -80,6 +80,13 @@ public class AccountServicesTests
         Assert.True(vm.Messages[1].FromStaff);
         Assert.Equal(0, await vm.PollUnreadAsync());
         Assert.Empty((await new SupportService(auth).GetThreadAsync("feedback")).Thread!.Messages);
+
+        // A session resumed with only the Hero 2008 token (the one these calls carry) still reaches the thread.
+        var resumed = _api.NewAuth();
+        resumed.RestoreSession(null, auth.Hero2008Token);
+        var again = new SupportViewModel(new SupportService(resumed), () => true);
+        await again.LoadAsync();
+        Assert.Equal(2, again.Messages.Count);
     }
 
     [Fact]

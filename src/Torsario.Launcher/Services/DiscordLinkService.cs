@@ -4,7 +4,7 @@ namespace Torsario.Launcher.Services;
 
 /// <summary>
 /// Discord bağı: durum, bağlama adresi (tarayıcıda açılır) ve bağı kaldırma.
-/// Çağrılar portal oturumuyla <see cref="ApiAuthService"/> üzerinden gider.
+/// Çağrılar Hero 2008 oturumuyla <see cref="ApiAuthService.SendApiAsync"/> üzerinden gider.
 /// </summary>
 public sealed class DiscordLinkService
 {
@@ -12,7 +12,7 @@ public sealed class DiscordLinkService
 
     public DiscordLinkService(ApiAuthService api) => _api = api;
 
-    public bool HasSession => !string.IsNullOrEmpty(_api.SessionToken);
+    public bool HasSession => !string.IsNullOrEmpty(_api.Hero2008Token);
 
     /// <summary>Sunucuda Discord açık mı, hesap bağlı mı, bağlıysa Discord adı. Hata → kullanılamaz.</summary>
     public async Task<DiscordLinkState> GetStatusAsync()

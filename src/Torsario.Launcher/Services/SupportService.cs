@@ -5,7 +5,7 @@ namespace Torsario.Launcher.Services;
 
 /// <summary>
 /// Destek talebi ve geri bildirim yazışması (tür: "support" | "feedback"). Hesap başına tür başına
-/// tek yazışma; okunmamış = oyuncunun henüz görmediği ekip yanıtları. WPF'siz, portal oturumuyla.
+/// tek yazışma; okunmamış = oyuncunun henüz görmediği ekip yanıtları. WPF'siz, Hero 2008 oturumuyla (SendApiAsync).
 /// </summary>
 public sealed class SupportService
 {
@@ -13,7 +13,7 @@ public sealed class SupportService
 
     public SupportService(ApiAuthService api) => _api = api;
 
-    public bool HasSession => !string.IsNullOrEmpty(_api.SessionToken);
+    public bool HasSession => !string.IsNullOrEmpty(_api.Hero2008Token);
 
     /// <summary>Yazışmayı getirir (ekip yanıtları okundu sayılır) ve kalan okunmamış sayısını verir.</summary>
     public async Task<(ApiCallResult Result, SupportThread? Thread)> GetThreadAsync(string kind, CancellationToken ct = default)
