@@ -271,7 +271,7 @@ public sealed class CommunityViewModel : ObservableObject
     {
         await LoadServers();
         if (Servers.Count == 0) { HasRoom = false; RoomName = ""; TextChannels.Clear(); VoiceChannels.Clear(); Members.Clear(); HasMembers = false; IsFriendsMode = true; return; }
-        if (IsFriendsMode) IsFriendsMode = false; // sunucu varsa DM sayfasında kalma
+        if (IsFriendsMode && !InDmCall) IsFriendsMode = false; // sunucu varsa DM sayfasında kalma (arama ekranı hariç)
         await LoadRoom();
     }
 
