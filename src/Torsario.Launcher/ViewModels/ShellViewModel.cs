@@ -758,6 +758,9 @@ public sealed class ShellViewModel : ObservableObject
     public void Shutdown()
     {
         _supportPoll?.Stop();
+        // Oturum kapanınca ses odalarından da çık (ses servisleri uygulama boyunca yaşar).
+        if (Community?.InVoice == true) Community.LeaveVoiceCommand.Execute(null);
+        if (Voice?.IsConnected == true) Voice.LeaveCommand.Execute(null);
         Support?.Shutdown();
         Referral?.Shutdown();
         foreach (GamePanelViewModel game in Games)
