@@ -298,7 +298,7 @@ public partial class App : Application
                 }, voice: voiceVm, community: communityVm, hero2008Maint: hero2008Maint, social2008: social2008,
                 discord: discordLink, support: support, referral: referral),
             startSignedIn: resumed,
-            onSignOut: () => { session.SignOut(); remember.Clear(); });
+            onSignOut: () => { session.SignOut(); remember.Clear(); (auth as ApiAuthService)?.RestoreSession(null, null); });
 
         var window = new MainWindow { DataContext = mainVm };
         _session = session; _auth = auth; _remember = remember; _installs = store; _mainVm = mainVm;

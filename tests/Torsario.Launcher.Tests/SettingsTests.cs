@@ -4,7 +4,6 @@ using Torsario.Launcher.ViewModels;
 namespace Torsario.Launcher.Tests;
 
 /// <summary>Member notes / ignore / block lists, and the settings page's saving (launcher settings and Hero 2008's own file).</summary>
-[Collection("settings")]
 public sealed class SettingsTests
 {
     private static SettingsViewModel NewSettings(LocalInstallStore store) =>

@@ -4,7 +4,6 @@ using Torsario.Launcher.Services;
 namespace Torsario.Launcher.Tests;
 
 /// <summary>The AppData stores that sign-in, saved accounts, referrals and Hero 2008 options rest on.</summary>
-[Collection("settings")]
 public sealed class StoreTests
 {
     private static readonly Account Player = new() { Id = 7, Username = "Kartal", Email = "k@example.test", UserType = 5, Hero2008UserType = 0 };
