@@ -122,9 +122,9 @@ public partial class App : Application
 
         bool firstInstance;
         _singleInstanceMutex = new Mutex(true, SingleInstanceName, out firstInstance);
-        if (!firstInstance && IsLangRestart)
+        if (!firstInstance && (IsLangRestart || Environment.GetCommandLineArgs().Contains("--updated-from")))
         {
-            // Dil değişimi: eski süreç henüz çıkıyor olabilir — kısa süre bekleyip mutex'i al.
+            // Dil değişimi / güncelleme: eski süreç henüz çıkıyor olabilir — kısa süre bekleyip mutex'i al.
             try { firstInstance = _singleInstanceMutex.WaitOne(TimeSpan.FromSeconds(15)); }
             catch (AbandonedMutexException) { firstInstance = true; }
             catch { /* kapanmadıysa ikinci istemci açılmasın */ }

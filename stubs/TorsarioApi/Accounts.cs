@@ -25,6 +25,8 @@ public static class Accounts
     // Mailed links: token → account id.
     private static readonly Dictionary<string, long> VerifyLinks = new(StringComparer.Ordinal);
     private static readonly Dictionary<string, long> ResetLinks = new(StringComparer.Ordinal);
+    // Oyunu kapatılan oturumlar (Bearer, pid).
+    private static readonly HashSet<(string, long)> Kicked = new();
 
     public static void Map(RouteGroupBuilder api, State state, string realm)
     {
@@ -66,7 +68,8 @@ public static class Accounts
             lock (state.Gate) a = state.FindByName(Api.Str(b, "username").Trim());
             if (a != null && a.Verified) return Api.Ok(null, "Bu hesap zaten onaylı. Giriş yapabilirsin.");
             // Eşleşmeyen hesap için de aynı cevap: hangi hesabın var olduğu söylenmez.
-            if (a != null && string.Equals(a.Email, Api.Str(b, "email").Trim(), StringComparison.OrdinalIgnoreCase))
+            // Giriş ekranından gelen istekte e-posta boştur (yalnız kullanıcı adı bilinir).
+            if (a != null && Api.Str(b, "email").Trim() is var email && (email.Length == 0 || string.Equals(a.Email, email, StringComparison.OrdinalIgnoreCase)))
                 MailLink(ctx, state, a, VerifyLinks, "E-posta doğrulama", "/auth/verify?token=");
             return Api.Ok(null, "Doğrulama e-postası tekrar gönderildi.");
         }));
@@ -130,11 +133,18 @@ public static class Accounts
         api.MapGet("/game/files/{name}", (string name) =>
             PlayFiles.TryGetValue(name, out var bytes) ? Results.Bytes(bytes, "application/octet-stream") : Results.NotFound());
 
-        // Tarayıcının bulduğu her şey oyunu kapatır ("detected").
+        // Tarayıcının bulduğu her şey oyunu kapatır ("detected"); sebep, o oyunun "stopped" nabzına da verilir
+        // (launcher kapanış bildirimini o cevaptan gösterir).
         api.MapPost("/arcguard/heartbeat", (HttpRequest req) => Signed(req, state, (ctx, b) =>
         {
             if (Api.User(ctx, state, realm, out var unauthorized) == null) return unauthorized!;
             var detected = b.TryGetProperty("detected", out var d) && d.ValueKind == JsonValueKind.Array && d.GetArrayLength() > 0;
+            var game = (ctx.Request.Headers.Authorization.ToString(), Api.Long(b, "pid"));
+            lock (state.Gate)
+            {
+                if (detected) Kicked.Add(game);
+                else detected = Api.Str(b, "state") == "stopped" && Kicked.Remove(game);
+            }
             return Api.Ok(new { interval = HeartbeatInterval, kick = detected ? "detected" : null });
         }));
 

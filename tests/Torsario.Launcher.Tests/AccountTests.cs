@@ -25,6 +25,8 @@ public class AccountTests
         Assert.Equal("Doğrulama e-postası tekrar gönderildi.", await auth.ResendVerificationAsync("alice1", "alice1@mail.test"));
         var resent = _api.LastLink("alice1");
         Assert.NotEqual(first, resent);
+        await auth.ResendVerificationAsync("alice1", "");   // giriş ekranından: e-posta alanı boş
+        Assert.NotEqual(resent, _api.LastLink("alice1"));
         await _api.Http.GetStringAsync(resent);
 
         Assert.Equal("Kullanıcı adı veya şifre hatalı.", (await auth.LoginAsync("alice1", "wrong")).Error);
@@ -71,6 +73,7 @@ public class AccountTests
         Assert.Equal((TorsarioApi.Accounts.HeartbeatInterval, (string?)null), (beat.Interval, beat.Kick));
         var hit = new ArcGuardScanner.Hit("cheat.exe", "Cheat");
         Assert.Equal("detected", (await auth.PostHeartbeatAsync("hero2008", 42, "running", 2, auth.Hero2008Token!, new[] { hit })).Kick);
+        Assert.Equal("detected", (await auth.PostHeartbeatAsync("hero2008", 42, "stopped", 3, auth.Hero2008Token!, reason: "game_exit")).Kick);
 
         // Maintenance: the reader sees it and the ticket is refused.
         var reader = new Hero2008MaintenanceReader(_api.Http, _api.Hero2008ApiBaseUrl);
