@@ -348,7 +348,7 @@ public sealed class UpdateService(
     }
 
     /// <summary>Göreli yolu temel klasöre bağlar; sonuç klasörün dışına çıkarsa hata verir.</summary>
-    private static string ResolveInside(string baseDir, string relative)
+    internal static string ResolveInside(string baseDir, string relative)
     {
         var root = Path.GetFullPath(baseDir);
         var rootWithSep = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;

@@ -18,12 +18,8 @@ public static class IconPathGuard
         if (string.IsNullOrWhiteSpace(gameDir) || string.IsNullOrWhiteSpace(relativePath)) return false;
         try
         {
-            var root = Path.GetFullPath(gameDir);
-            var rootWithSep = Path.EndsInDirectorySeparator(root) ? root : root + Path.DirectorySeparatorChar;
             var rel = relativePath.Replace('/', Path.DirectorySeparatorChar).Replace('\\', Path.DirectorySeparatorChar);
-            var full = Path.GetFullPath(Path.Combine(root, rel));
-            if (!full.StartsWith(rootWithSep, StringComparison.OrdinalIgnoreCase)) return false;
-            fullPath = full;
+            fullPath = UpdateService.ResolveInside(gameDir, rel);
             return true;
         }
         catch { return false; }
