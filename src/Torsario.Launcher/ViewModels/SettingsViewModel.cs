@@ -57,7 +57,7 @@ public sealed class SettingsViewModel : ObservableObject
     public string Language
     {
         get => S.Language;
-        set { if (value != S.Language) SwitchLanguage(value); }
+        set { if (value != S.Language) App.SwitchLanguage(value); }
     }
 
     public bool RunAtStartup
@@ -286,8 +286,6 @@ public sealed class SettingsViewModel : ObservableObject
         catch { HeroStatus = Loc.T("Ayar kaydedilemedi — oyun klasörüne yazılamıyor."); }
         OnPropertyChanged(name);
     }
-
-    private static void SwitchLanguage(string language) => App.SwitchLanguage(language);
 
     /// <summary>Windows başlangıcında çalıştırma: HKCU\…\Run kaydı eklenir / silinir.</summary>
     private static void ApplyRunAtStartup(bool on)
