@@ -9,7 +9,8 @@ namespace TorsarioApi;
 
 public static class Accounts
 {
-    /// <summary>Games under maintenance (game code → message). Flip it to see the launcher's maintenance paths.</summary>
+    /// <summary>Games under maintenance (game code → message), from --Maintenance "hero2008=message,archko" at start.
+    /// Flip it to see the launcher's maintenance paths.</summary>
     public static readonly Dictionary<string, string> Maintenance = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>Files the play ticket names; the ticket carries the sha256 of these bytes.</summary>
@@ -30,6 +31,10 @@ public static class Accounts
 
     public static void Map(RouteGroupBuilder api, State state, string realm)
     {
+        var config = ((IEndpointRouteBuilder)api).ServiceProvider.GetRequiredService<IConfiguration>();
+        foreach (var item in (config["Maintenance"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            Maintenance[item.Split('=', 2)[0].Trim()] = item.Split('=', 2).ElementAtOrDefault(1)?.Trim() ?? "";
+
         api.MapPost("/auth/register", (HttpRequest req) => Signed(req, state, (ctx, b) =>
         {
             string username = Api.Str(b, "username").Trim(), email = Api.Str(b, "email").Trim(), password = Api.Str(b, "password");

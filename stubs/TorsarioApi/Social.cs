@@ -162,7 +162,7 @@ public static class Social
                 if (nonce.Length == 0 || !data.Nonces.Add(nonce)) return Api.Fail("replay", "Bu istek zaten işlendi.");
                 if (Balance(data, me.Id) < amount) return Api.Fail("insufficient_cash", "Bakiye yetersiz.");
                 data.Cash[me.Id] = Balance(data, me.Id) - amount;
-                data.Cash[to.AccountId] = Balance(data, to.AccountId) + amount;
+                data.Cash[to.AccountId] = Balance(data, to.AccountId) + amount - amount / 20; // %5 komisyon, aşağı yuvarlanır
                 return Api.Ok(new { sent = amount });
             });
         });

@@ -45,10 +45,10 @@ public sealed class SocialTests(StubApi api)
         // Saat iki saat geride: ilk imza stale_request alır, sunucu saatiyle bir kez yeniden imzalanır.
         var (start, _) = await a.GetCashAsync();
         ApiAuthService.ClockOffset = TimeSpan.FromHours(-2);
-        Assert.Equal((true, 100L), (await a.SendCashAsync(b.ActiveCharId, 100)) is var r ? (r.Ok, r.Sent) : default);
+        Assert.Equal((true, 110L), (await a.SendCashAsync(b.ActiveCharId, 110)) is var r ? (r.Ok, r.Sent) : default);
         Assert.InRange(ApiAuthService.ClockOffset.TotalMinutes, -1, 1);
-        Assert.Equal(start - 100, (await a.GetCashAsync()).Balance);
-        Assert.Equal(start + 100, (await b.GetCashAsync()).Balance);
+        Assert.Equal(start - 110, (await a.GetCashAsync()).Balance);
+        Assert.Equal(start + 105, (await b.GetCashAsync()).Balance); // %5 komisyon (5,5) aşağı yuvarlanır
 
         Assert.Equal("insufficient_cash", (await a.SendCashAsync(b.ActiveCharId, start)).Msg);
         var myOther = (await a.GetCharactersAsync())[1];

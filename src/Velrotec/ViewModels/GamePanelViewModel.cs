@@ -700,7 +700,7 @@ public sealed class GamePanelViewModel : ObservableObject
             {
                 await _updater.UpdateAsync(Game, _installDir, _versionInfo, progress, token);
             }
-            LocalVersion = _versionInfo.LatestVersion;
+            LocalVersion = _store.Get(Game.StoreKey)?.Version ?? _versionInfo.LatestVersion;
             ProgressPercent = 100;
             State = GameRuntimeState.Ready;
             StatusMessage = Loc.T("Oynamaya hazır");

@@ -82,7 +82,7 @@ namespace Torsario.Launcher.Services
             var dlg = new ConfirmExitWindow();
             if (_window.IsVisible) dlg.Owner = _window;
             else dlg.WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            dlg.ShowDialog();
+            if (dlg.ShowDialog() != true) return;
             if (dlg.Choice == ExitChoice.Exit) Quit();
             else if (dlg.Choice == ExitChoice.Logout) _onSignOut();
         }

@@ -1,4 +1,5 @@
 using System.Windows;
+using System.Windows.Controls;
 using System.Windows.Input;
 using Torsario.Launcher.Infrastructure;
 using Torsario.Launcher.Services;
@@ -48,6 +49,14 @@ public partial class CashWindow : Window
         await Task.Delay(TimeSpan.FromSeconds(cooldown));
         SendBtn.IsEnabled = true;
         StatusText.Visibility = Visibility.Collapsed;
+    }
+
+    /// <summary>Yazılan tutardan alıcıya gidecek miktar ve %5 komisyon (aşağı yuvarlanır).</summary>
+    private void OnAmountChanged(object sender, TextChangedEventArgs e)
+    {
+        HintText.Text = long.TryParse(AmountBox.Text.Trim(), out var amount) && amount > 0
+            ? string.Format(Loc.T("Alıcıya gidecek: {0:N0}  •  komisyon %5: {1:N0}"), amount - amount / 20, amount / 20)
+            : Loc.T("İşlem SHA-256 ile imzalanır, %5 komisyon uygulanır.");
     }
 
     private async void OnSend(object sender, RoutedEventArgs e)
