@@ -33,7 +33,10 @@ public static class Accounts
     {
         var config = ((IEndpointRouteBuilder)api).ServiceProvider.GetRequiredService<IConfiguration>();
         foreach (var item in (config["Maintenance"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-            Maintenance[item.Split('=', 2)[0].Trim()] = item.Split('=', 2).ElementAtOrDefault(1)?.Trim() ?? "";
+        {
+            var parts = item.Split('=', 2, StringSplitOptions.TrimEntries);
+            Maintenance[parts[0]] = parts.ElementAtOrDefault(1) ?? "";
+        }
 
         api.MapPost("/auth/register", (HttpRequest req) => Signed(req, state, (ctx, b) =>
         {
