@@ -100,7 +100,9 @@ public partial class App : Application
             {
                 var updater = new LauncherUpdateService(Http, settings.ApiBaseUrl);
                 using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(4));
-                var info = await updater.CheckAsync(cts.Token);
+                // Launcher zaten açıksa güncelleme sorulmaz: bu açılış yalnız açık olanı öne getirir.
+                var info = Mutex.TryOpenExisting(SingleInstanceName, out var running) ? null : await updater.CheckAsync(cts.Token);
+                running?.Dispose();
                 if (info != null)
                 {
                     var win = new UpdateWindow(updater, info, null);

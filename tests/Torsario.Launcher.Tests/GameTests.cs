@@ -42,15 +42,16 @@ public sealed class GameTests(StubApi api)
         var b = Zip("chain", "base.zip", ("a.txt", "base"), ("data/c.txt", "base"));
         var p1 = Zip("chain", "p101.zip", ("a.txt", "101"));
         var p2 = Zip("chain", "p102.zip", ("b.txt", "102"));
-        var game = Game("chain", new
+        object Manifest(string version) => new
         {
-            version = "1.0.2", baseUrl = "base.zip", baseSha256 = b.Sha, baseSize = b.Size,
+            version, baseUrl = "base.zip", baseSha256 = b.Sha, baseSize = b.Size,
             patches = new[]
             {
                 new { version = "1.0.1", url = "p101.zip", sha256 = p1.Sha, size = p1.Size },
                 new { version = "1.0.2", url = "p102.zip", sha256 = p2.Sha, size = p2.Size },
             },
-        });
+        };
+        var game = Game("chain", Manifest("1.0.2"));
         var store = new LocalInstallStore();
         var updater = Updater(store);
         var version = await new StaticGameCatalog().GetVersionInfoAsync(game.Code);
@@ -74,6 +75,12 @@ public sealed class GameTests(StubApi api)
         Assert.Equal((GameRuntimeState.UpdateAvailable, "1.0.1", p2.Size), (check.State, check.LocalVersion, check.DownloadSize));
         await updater.UpdateAsync(game, dir, version, new Collect());
         Assert.Equal(("local", "1.0.2"), (File.ReadAllText(Path.Combine(dir, "a.txt")), store.Get(game.Code)!.Version));
+
+        // No top-level version: the update records the last patch's version, so the game is then up to date.
+        Game("chain", Manifest(""));
+        store.Set(game.Code, dir, "1.0.1");
+        await updater.UpdateAsync(game, dir, version, new Collect());
+        Assert.Equal(("1.0.2", GameRuntimeState.Ready), (store.Get(game.Code)!.Version, (await updater.CheckAsync(game, version)).State));
     }
 
     [Fact]

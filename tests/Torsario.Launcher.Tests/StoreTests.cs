@@ -17,7 +17,9 @@ public sealed class StoreTests
         var again = new RememberedSessionStore("session-test.json");
         var acc = again.Load();
         Assert.Equal(("Kartal", 7L, 5, 0), (acc!.Username, acc.Id, acc.UserType, acc.Hero2008UserType));
-        Assert.Equal(("portal-token", "hero-token"), (again.LoadToken(), again.LoadHero2008Token()));
+        // The tokens are written only DPAPI-protected: never in the clear, and not at all where DPAPI is missing.
+        Assert.DoesNotContain("-token", File.ReadAllText(Path.Combine(TestEnv.LauncherData, "session-test.json")));
+        Assert.Equal(OperatingSystem.IsWindows() ? ("portal-token", "hero-token") : (null, null), (again.LoadToken(), again.LoadHero2008Token()));
 
         again.Clear();
         Assert.Null(store.Load());

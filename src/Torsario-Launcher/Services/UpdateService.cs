@@ -178,10 +178,13 @@ public sealed class UpdateService(
         else if (patches.Count == 0 && !hasBase)
             throw new InvalidOperationException("Manifest ne arşiv ne de dosya listesi içeriyor.");
 
-        try { File.WriteAllText(Path.Combine(installDir, "version.txt"), manifest.Version); }
+        // Kurulan sürüm, CheckAsync'in "en son" dediğiyle aynı: son yamanın sürümü, yoksa manifest'inki.
+        var installed = patches.Count > 0 && !string.IsNullOrWhiteSpace(patches[^1].Version) ? patches[^1].Version
+            : string.IsNullOrWhiteSpace(manifest.Version) ? version.LatestVersion : manifest.Version;
+        try { File.WriteAllText(Path.Combine(installDir, "version.txt"), installed); }
         catch { /* sürüm dosyası en iyi çaba */ }
 
-        store.Set(game.StoreKey, installDir, manifest.Version);
+        store.Set(game.StoreKey, installDir, installed);
         progress.Report(new UpdateProgress { Percent = 100, Status = Loc.T("Kurulum tamamlandı") });
     }
 
@@ -217,44 +220,46 @@ public sealed class UpdateService(
         double acp(double p) => pctFrom + (pctMid - pctFrom) * p / 100.0;
 
         // Arşiv geçici dizine iner, bütünlüğü doğrulanır, sonra açılır; indirilen geçici
-        // dosya açıldıktan sonra silinir (geçici dizin küçük tutulur).
+        // dosya açıldıktan ya da iş yarıda kaldıktan sonra silinir (geçici dizin küçük tutulur).
         var tmp = Path.Combine(Path.GetTempPath(), "TorsarioGames");
         Directory.CreateDirectory(tmp);
         var pkg = Path.Combine(tmp, SafeName(pkgName) + ".pkg");
 
-        using (var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct))
+        try
         {
-            resp.EnsureSuccessStatusCode();
-            var total = resp.Content.Headers.ContentLength ?? 0;
-            await using var src = await resp.Content.ReadAsStreamAsync(ct);
-            await using var dst = new FileStream(pkg, FileMode.Create, FileAccess.Write, FileShare.None);
-            var buffer = new byte[1 << 20];
-            long done = 0;
-            int read;
-            while ((read = await src.ReadAsync(buffer, ct)) > 0)
+            using (var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct))
             {
-                await dst.WriteAsync(buffer.AsMemory(0, read), ct);
-                done += read;
-                var p = total > 0 ? Math.Min(99.0, done * 100.0 / total) : 0;
-                progress.Report(new UpdateProgress { Percent = acp(p), Status = statusLabel,
-                                                     BytesReceived = done, TotalBytes = total });
+                resp.EnsureSuccessStatusCode();
+                var total = resp.Content.Headers.ContentLength ?? 0;
+                await using var src = await resp.Content.ReadAsStreamAsync(ct);
+                await using var dst = new FileStream(pkg, FileMode.Create, FileAccess.Write, FileShare.None);
+                var buffer = new byte[1 << 20];
+                long done = 0;
+                int read;
+                while ((read = await src.ReadAsync(buffer, ct)) > 0)
+                {
+                    await dst.WriteAsync(buffer.AsMemory(0, read), ct);
+                    done += read;
+                    var p = total > 0 ? Math.Min(99.0, done * 100.0 / total) : 0;
+                    progress.Report(new UpdateProgress { Percent = acp(p), Status = statusLabel,
+                                                         BytesReceived = done, TotalBytes = total });
+                }
             }
-        }
 
-        if (!string.IsNullOrWhiteSpace(sha256))
-        {
-            var actual = await ComputeSha256Async(pkg, ct);
-            if (!string.Equals(actual, sha256, StringComparison.OrdinalIgnoreCase))
+            if (!string.IsNullOrWhiteSpace(sha256))
             {
-                try { File.Delete(pkg); } catch { }
-                throw new InvalidOperationException("İndirilen dosya doğrulanamadı (sha256 uyuşmuyor).");
+                var actual = await ComputeSha256Async(pkg, ct);
+                if (!string.Equals(actual, sha256, StringComparison.OrdinalIgnoreCase))
+                {
+                    try { File.Delete(pkg); } catch { }
+                    throw new InvalidOperationException("İndirilen dosya doğrulanamadı (sha256 uyuşmuyor).");
+                }
             }
+
+            progress.Report(new UpdateProgress { Percent = pctMid, Status = Loc.T("Dosyalar çıkarılıyor...") });
+            ExtractSevenZip(pkg, installDir, progress, pctMid, pctTo, ct);
         }
-
-        progress.Report(new UpdateProgress { Percent = pctMid, Status = Loc.T("Dosyalar çıkarılıyor...") });
-        ExtractSevenZip(pkg, installDir, progress, pctMid, pctTo, ct);
-
-        try { File.Delete(pkg); } catch { }
+        finally { try { File.Delete(pkg); } catch { } }
     }
 
     private static string SafeName(string s)

@@ -140,6 +140,7 @@ public sealed class EquipmentViewModel : ObservableObject
             var q = (SearchName ?? "").Trim();
             if (q.Length < 1) { SearchResults.Clear(); OnPropertyChanged(nameof(HasSearchResults)); return; }
             var list = await _social.SearchAsync(q);
+            if (_targetId != 0 || q != (SearchName ?? "").Trim()) return; // picked or typed further meanwhile
             SearchResults.Clear();
             foreach (var x in list)
                 SearchResults.Add(new EquipSearchItem { Id = x.Id, Name = x.Name, Sub = string.Format(Infrastructure.Loc.T("Seviye {0}"), x.Level) });
@@ -228,14 +229,16 @@ public sealed class EquipmentViewModel : ObservableObject
     {
         if (!_social.HasToken)
         {
-            Slots.Clear();
+            Slots.Clear(); ArmorSlots.Clear(); AccessorySlots.Clear(); WeaponSlots.Clear();
+            PetSlots.Clear(); HtSlots.Clear(); AccSlots.Clear(); InventorySlots.Clear(); ApplyChar(null);
             Status = Infrastructure.Loc.T("Kuşanımı görmek için giriş yapman gerekiyor.");
             return;
         }
         // Equipment icons come from the locally installed game client.
         if (!_icons.IsInstalled())
         {
-            Slots.Clear();
+            Slots.Clear(); ArmorSlots.Clear(); AccessorySlots.Clear(); WeaponSlots.Clear();
+            PetSlots.Clear(); HtSlots.Clear(); AccSlots.Clear(); InventorySlots.Clear(); ApplyChar(null);
             Status = null;
             IsNotInstalled = true;
             return;

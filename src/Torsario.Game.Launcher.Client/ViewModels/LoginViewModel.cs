@@ -299,6 +299,9 @@ public sealed class LoginViewModel : ObservableObject
                 // Auto-login path: sign straight in with the game login token.
                 result.Account.GameLoginToken = HeroLoginToken.Make(Password);
                 _session.SignIn(result.Account);
+                if (RememberMe) { _remember.Save(result.Account, _auth.SessionToken, _auth.Hero2008Token); _saved.Upsert(result.Account, _auth.SessionToken, _auth.Hero2008Token); }
+                else { _remember.Clear(); }
+                if (refCode.Length > 0) _pendingReferral.Set(Username.Trim(), refCode); // attached at this first sign-in
                 LoginSucceeded?.Invoke();
             }
             else

@@ -57,7 +57,7 @@ public sealed class ReferralService
         {
             return new ApiCallResult(false, default, "timeout", null, 0);
         }
-        catch
+        catch when (!ct.IsCancellationRequested) // the caller's own cancel reaches it as a cancel
         {
             return new ApiCallResult(false, default, "network_error", null, 0);
         }

@@ -56,7 +56,7 @@ public sealed class RememberedSessionStore
         }
     }
 
-    // Saves the account with its tokens; the game-login token is stored protected. Entry is V=2 with no password.
+    // Saves the account with its tokens, all stored protected. Entry is V=2 with no password.
     public void Save(Account account, string? token = null, string? hero2008Token = null)
     {
         lock (_lock)
@@ -70,8 +70,8 @@ public sealed class RememberedSessionStore
                     Email = account.Email,
                     UserType = account.UserType,
                     Hero2008UserType = account.Hero2008UserType,
-                    Token = token,
-                    Hero2008Token = hero2008Token,
+                    Token = UserSecret.Protect(token),
+                    Hero2008Token = UserSecret.Protect(hero2008Token),
                     V = 2,
                     GameToken = UserSecret.Protect(account.GameLoginToken),
                 };
@@ -91,7 +91,7 @@ public sealed class RememberedSessionStore
                 if (File.Exists(_file))
                 {
                     var entry = JsonSerializer.Deserialize<RememberedAccount>(File.ReadAllText(_file), JsonOpts);
-                    return string.IsNullOrWhiteSpace(entry?.Token) ? null : entry.Token;
+                    return string.IsNullOrWhiteSpace(entry?.Token) ? null : UserSecret.Unprotect(entry.Token);
                 }
             }
             catch { /* corrupt/missing — no session to restore */ }
@@ -108,7 +108,7 @@ public sealed class RememberedSessionStore
                 if (File.Exists(_file))
                 {
                     var entry = JsonSerializer.Deserialize<RememberedAccount>(File.ReadAllText(_file), JsonOpts);
-                    return string.IsNullOrWhiteSpace(entry?.Hero2008Token) ? null : entry.Hero2008Token;
+                    return string.IsNullOrWhiteSpace(entry?.Hero2008Token) ? null : UserSecret.Unprotect(entry.Hero2008Token);
                 }
             }
             catch { /* corrupt/missing — no session to restore */ }

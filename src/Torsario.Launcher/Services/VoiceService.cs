@@ -201,6 +201,10 @@ public sealed class VoiceService : IDisposable
             pcm[i] = (short)(x * 32767f);
             sum += x * x;
         }
+        // Voice activity (push-to-talk off): frames under the sensitivity gate are not sent once
+        // the speaking hangover has passed.
+        if (!_pushToTalk && Math.Sqrt(sum / FrameSamples) <= _vadThreshold && (DateTime.UtcNow - _lastLocalSend).TotalMilliseconds > 350)
+        { SetLocalSpeaking(false); return; }
         try
         {
             var n = _encoder!.Encode(pcm, 0, FrameSamples, _opusBuf, 0, _opusBuf.Length);
@@ -300,7 +304,7 @@ public sealed class VoiceService : IDisposable
         catch { }
         finally
         {
-            if (_connected) OnDropped();
+            if (_connected && !ct.IsCancellationRequested) OnDropped(); // a cancelled loop belongs to an ended session
         }
     }
 

@@ -289,6 +289,7 @@ public sealed class FriendsViewModel : ObservableObject
         {
             IsAvailable = false;
             StatusMessage = Infrastructure.Loc.T("Sunuculara şu an erişilemiyor.");
+            _everLoaded = false;   // zamanlayıcı yeniden denesin
         }
     }
 
@@ -652,6 +653,7 @@ public sealed class FriendsViewModel : ObservableObject
         {
             await PollActiveAsync();
         }
+        else MessageInput = t; // gönderilemedi: yazı kaybolmasın
     }
 
     // ---- Periyodik yenileme -------------------------------------------
@@ -659,9 +661,12 @@ public sealed class FriendsViewModel : ObservableObject
     {
         var f = ActiveFriend;
         if (f == null) return;
-        var msgs = await _social.PollAsync(f.Id, _lastMessageId);
+        var since = _lastMessageId;
+        var msgs = await _social.PollAsync(f.Id, since);
+        if (!ReferenceEquals(f, ActiveFriend) || _lastMessageId < since) return; // sohbet değişti ya da sıfırlandı
         foreach (var m in msgs)
         {
+            if (m.Id <= _lastMessageId) continue; // aynı anda çalışan başka bir yoklama ekledi
             Messages.Add(new MessageItem { Id = m.Id, Mine = m.Mine, Body = m.Body, At = m.At });
             if (m.Id > _lastMessageId) _lastMessageId = m.Id;
         }
@@ -669,6 +674,7 @@ public sealed class FriendsViewModel : ObservableObject
 
     private async Task TickAsync()
     {
+        if (_pollingEnabled && !IsAvailable && !_everLoaded) { await InitAsync(); return; }
         if (!_pollingEnabled || !IsAvailable) return;
         try
         {

@@ -131,8 +131,7 @@ public sealed class SettingsViewModel : ObservableObject
     private void ToggleMicTest()
     {
         if (IsMicTesting) { StopMicTest(); return; }
-        _audio.StartMicTest(InputDevice, OutputDevice, level => MicLevel = level);
-        IsMicTesting = true;
+        IsMicTesting = _audio.StartMicTest(InputDevice, OutputDevice, level => MicLevel = level);
     }
 
     public void StopMicTest()

@@ -371,11 +371,12 @@ public sealed class GamePanelViewModel : ObservableObject
         try
         {
             var text = await _patchText(Game.Code, tab.Id);
+            if (!tab.IsSelected) return;
             PatchNotes = string.IsNullOrWhiteSpace(text) ? Loc.T("Yama notu bulunamadı.") : text;
         }
         catch
         {
-            PatchNotes = Loc.T("Yama notu bulunamadı.");
+            if (tab.IsSelected) PatchNotes = Loc.T("Yama notu bulunamadı.");
         }
     }
 

@@ -153,6 +153,7 @@ namespace Torsario.Launcher.Services
                     _icon.Visible = false;
                     _icon.Dispose();
                 }
+                _guardIcon?.Dispose();
             }
             catch { }
         }

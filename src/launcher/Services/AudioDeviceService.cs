@@ -38,7 +38,7 @@ namespace Torsario.Launcher.Services
             return list;
         }
 
-        public void StartMicTest(string? inputDevice, string? outputDevice, Action<int> onLevel)
+        public bool StartMicTest(string? inputDevice, string? outputDevice, Action<int> onLevel)
         {
             StopMicTest();
             try
@@ -71,8 +71,9 @@ namespace Torsario.Launcher.Services
                     _monitorBuf?.AddSamples(e.Buffer, 0, e.BytesRecorded);
                 };
                 _waveIn.StartRecording();
+                return true;
             }
-            catch { }
+            catch { StopMicTest(); return false; }
         }
 
         public void StopMicTest()

@@ -63,10 +63,15 @@ namespace Torsario.Launcher.Services
                 if (res == null) return null;
                 using var s = res.Stream;
                 using var bmp = new Drawing.Bitmap(s);
-                return Drawing.Icon.FromHandle(bmp.GetHicon());
+                var h = bmp.GetHicon();
+                try { return (Drawing.Icon)Drawing.Icon.FromHandle(h).Clone(); } // kopya kendi tutamacının sahibi
+                finally { DestroyIcon(h); }
             }
             catch { return null; }
         }
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool DestroyIcon(IntPtr hIcon);
 
         // Pencere kapatma: ayar açıksa tepsiye, değilse Çık / Oturumu Kapat / Vazgeç sorusu.
         private void OnWindowClosing(object? sender, CancelEventArgs e)

@@ -96,7 +96,7 @@ public sealed class CommunityViewModel : ObservableObject
         SendCommand = new AsyncRelayCommand(SendMessage, () => CanSend);
         AddTextChannelCommand = new AsyncRelayCommand(() => AddChannel("text"));
         AddVoiceChannelCommand = new AsyncRelayCommand(() => AddChannel("voice"));
-        LeaveVoiceCommand = new RelayCommand(LeaveVoice);
+        LeaveVoiceCommand = new RelayCommand(() => { if (_outCallId > 0) _ = CancelOutgoing(null); else LeaveVoice(); }); // çalan arama sunucuda da biter
         ToggleMuteCommand = new RelayCommand(ToggleMute);
         ToggleDeafenCommand = new RelayCommand(ToggleDeafen);
         OpenAudioSettingsCommand = new RelayCommand(() => OpenAudioSettings?.Invoke());
@@ -855,8 +855,10 @@ public sealed class CommunityViewModel : ObservableObject
         if (ch is null || ch.IsVoice) return;
         try
         {
-            var list = await _social.GetCommunityMessagesAsync(ch.Id, _lastMsgId);
-            foreach (var m in list) { m.IsIgnored = !m.Mine && HideAuthor(m.Author); Messages.Add(m); if (m.Id > _lastMsgId) _lastMsgId = m.Id; }
+            var since = _lastMsgId;
+            var list = await _social.GetCommunityMessagesAsync(ch.Id, since);
+            if (!ReferenceEquals(ch, _sel) || _lastMsgId < since) return; // kanal değişti ya da liste sıfırlandı
+            foreach (var m in list) { if (m.Id <= _lastMsgId) continue; m.IsIgnored = !m.Mine && HideAuthor(m.Author); Messages.Add(m); if (m.Id > _lastMsgId) _lastMsgId = m.Id; }
             while (Messages.Count > 200) Messages.RemoveAt(0);
             if (_lastMsgId > 0) { ch.LastMsgId = _lastMsgId; ch.HasUnread = false; _notify.SetRead(_social.ActiveCharId, ch.Id, _lastMsgId); }
         }
@@ -893,8 +895,9 @@ public sealed class CommunityViewModel : ObservableObject
         try
         {
             if (await _social.SendCommunityMessageAsync(ch.Id, text)) await PollMessages();
+            else MessageInput = text; // gönderilemedi: yazı kaybolmasın
         }
-        catch { }
+        catch { MessageInput = text; }
     }
 
     private async Task AddChannel(string kind)
@@ -935,7 +938,8 @@ public sealed class CommunityViewModel : ObservableObject
     private void OnLocalSpeaking(bool on)
         => Ui(() => { foreach (var m in VoiceMembers) if (m.IsMe) m.IsSpeaking = on; });
     private void OnVoiceDropped()
-        => Ui(() => { InVoice = false; VoiceMembers.Clear(); _activeVoiceChannelId = 0; OutgoingRinging = false; _outCallId = 0; foreach (var v in VoiceChannels) v.IsVoiceActive = false; });
+        => Ui(() => { InVoice = false; VoiceMembers.Clear(); _activeVoiceChannelId = 0; OutgoingRinging = false; _outCallId = 0; foreach (var v in VoiceChannels) v.IsVoiceActive = false;
+                      VoiceRoomUrl = ""; InDmCall = false; DmCallPeerName = ""; DmCallPeerAvatar = null; });
 
     // --- DM call state (screen follows the call) ---
     private bool _friendsMode;

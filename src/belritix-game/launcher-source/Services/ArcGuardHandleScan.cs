@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Torsario.Launcher.Services
 {
@@ -23,8 +24,8 @@ namespace Torsario.Launcher.Services
         static readonly string[] _publisherAllow = {
             "Microsoft", "NVIDIA", "Advanced Micro Devices", "Intel", "Discord", "Valve", "OBS",
             "Overwolf", "Google", "Mozilla", "Riot Games", "Logitech", "Razer", "SteelSeries",
-            "Realtek", "Dell", "Lenovo", "Hewlett", "ASUS", "Gigabyte", "MSI", "TeamViewer", "AnyDesk",
-            "Malwarebytes", "ESET", "Kaspersky", "Avast", "AVG", "Bitdefender", "McAfee", "Norton", "Symantec", "Dr.Web", "Comodo"
+            "Realtek", "Dell", "Lenovo", "Hewlett", "ASUS", "ASUSTeK", "Gigabyte", "MSI", "TeamViewer", "AnyDesk",
+            "Malwarebytes", "ESET", "Kaspersky", "Avast", "AVG", "Bitdefender", "McAfee", "Norton", "NortonLifeLock", "Symantec", "Dr.Web", "Comodo"
         };
 
         const uint PROCESS_VM_OPERATION = 0x0008;
@@ -246,7 +247,9 @@ namespace Torsario.Launcher.Services
 
         static bool AllowedPublisher(string subject)
         {
-            return !string.IsNullOrEmpty(subject) && _publisherAllow.Any(p => subject.Contains(p, StringComparison.OrdinalIgnoreCase));
+            // yayinci adinda tam kelime olarak gecmeli ("Intel" -> "IntelliHack" degil)
+            return !string.IsNullOrEmpty(subject) && _publisherAllow.Any(p =>
+                Regex.IsMatch(subject, @"(?<![\p{L}\p{N}])" + Regex.Escape(p) + @"(?![\p{L}\p{N}])", RegexOptions.IgnoreCase));
         }
 
         static bool SameFolderAsSelf(string path)
@@ -315,7 +318,7 @@ namespace Torsario.Launcher.Services
                 var action = new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"); // WINTRUST_ACTION_GENERIC_VERIFY_V2
                 return WinVerifyTrust(IntPtr.Zero, ref action, ref data) == 0;
             }
-            finally { Marshal.FreeHGlobal(pFile); }
+            finally { Marshal.DestroyStructure<WINTRUST_FILE_INFO>(pFile); Marshal.FreeHGlobal(pFile); }
         }
 
         static string ProcessPath(int pid)
