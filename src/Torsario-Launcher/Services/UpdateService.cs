@@ -250,10 +250,7 @@ public sealed class UpdateService(
             {
                 var actual = await ComputeSha256Async(pkg, ct);
                 if (!string.Equals(actual, sha256, StringComparison.OrdinalIgnoreCase))
-                {
-                    try { File.Delete(pkg); } catch { }
                     throw new InvalidOperationException("İndirilen dosya doğrulanamadı (sha256 uyuşmuyor).");
-                }
             }
 
             progress.Report(new UpdateProgress { Percent = pctMid, Status = Loc.T("Dosyalar çıkarılıyor...") });

@@ -229,16 +229,14 @@ public sealed class EquipmentViewModel : ObservableObject
     {
         if (!_social.HasToken)
         {
-            Slots.Clear(); ArmorSlots.Clear(); AccessorySlots.Clear(); WeaponSlots.Clear();
-            PetSlots.Clear(); HtSlots.Clear(); AccSlots.Clear(); InventorySlots.Clear(); ApplyChar(null);
+            ClearSlots(); ApplyChar(null);
             Status = Infrastructure.Loc.T("Kuşanımı görmek için giriş yapman gerekiyor.");
             return;
         }
         // Equipment icons come from the locally installed game client.
         if (!_icons.IsInstalled())
         {
-            Slots.Clear(); ArmorSlots.Clear(); AccessorySlots.Clear(); WeaponSlots.Clear();
-            PetSlots.Clear(); HtSlots.Clear(); AccSlots.Clear(); InventorySlots.Clear(); ApplyChar(null);
+            ClearSlots(); ApplyChar(null);
             Status = null;
             IsNotInstalled = true;
             return;
@@ -266,9 +264,7 @@ public sealed class EquipmentViewModel : ObservableObject
             if (!string.IsNullOrWhiteSpace(SearchName) && string.IsNullOrEmpty(CharacterName))
                 Status = string.Format(Infrastructure.Loc.T("'{0}' için bilgi gelmedi — sunucu karakteri bulamadı."), SearchName);
 
-            Slots.Clear();
-            ArmorSlots.Clear(); AccessorySlots.Clear(); WeaponSlots.Clear();
-            PetSlots.Clear(); HtSlots.Clear(); AccSlots.Clear(); InventorySlots.Clear();
+            ClearSlots();
             BuildSlots(ArmorSlots, ArmorLayout, bySlot);
             BuildSlots(AccessorySlots, AccessoryLayout, bySlot);
             BuildSlots(WeaponSlots, WeaponLayout, bySlot);
@@ -313,6 +309,13 @@ public sealed class EquipmentViewModel : ObservableObject
             // still-running load would hide the spinner of a newer one).
             if (seq == _loadSeq) IsBusy = false;
         }
+    }
+
+    private void ClearSlots()
+    {
+        Slots.Clear();
+        ArmorSlots.Clear(); AccessorySlots.Clear(); WeaponSlots.Clear();
+        PetSlots.Clear(); HtSlots.Clear(); AccSlots.Clear(); InventorySlots.Clear();
     }
 
     private void ApplyChar(CharInfo c)

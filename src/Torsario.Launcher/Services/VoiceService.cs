@@ -23,6 +23,7 @@ public sealed class VoiceService : IDisposable
     private const int FrameSamples = 960; // 20 ms @ 48 kHz
     private const int FrameBytes = FrameSamples * 2; // 16-bit mono
     private const byte TypePing = 0, TypeAudio = 1, TypePresence = 2;
+    private const int HangoverMs = 350; // speaking stays "on" this long after the last loud frame
 
     private readonly UserSettingsStore _settings;
     private readonly GlobalKeyboardHook _ptt = new();
@@ -203,7 +204,7 @@ public sealed class VoiceService : IDisposable
         }
         // Voice activity (push-to-talk off): frames under the sensitivity gate are not sent once
         // the speaking hangover has passed.
-        if (!_pushToTalk && Math.Sqrt(sum / FrameSamples) <= _vadThreshold && (DateTime.UtcNow - _lastLocalSend).TotalMilliseconds > 350)
+        if (!_pushToTalk && Math.Sqrt(sum / FrameSamples) <= _vadThreshold && (DateTime.UtcNow - _lastLocalSend).TotalMilliseconds > HangoverMs)
         { SetLocalSpeaking(false); return; }
         try
         {
@@ -363,7 +364,6 @@ public sealed class VoiceService : IDisposable
     // our own local indicator when transmit stops being refreshed (PTT released / muted).
     private async Task SpeakingWatchdog(CancellationToken ct)
     {
-        const int hangoverMs = 350;
         while (!ct.IsCancellationRequested)
         {
             try { await Task.Delay(150, ct); } catch { break; }
@@ -372,7 +372,7 @@ public sealed class VoiceService : IDisposable
             {
                 var stale = new List<uint>();
                 foreach (var id in _speakingNow)
-                    if (!_lastAudio.TryGetValue(id, out var t) || (now - t).TotalMilliseconds > hangoverMs)
+                    if (!_lastAudio.TryGetValue(id, out var t) || (now - t).TotalMilliseconds > HangoverMs)
                         stale.Add(id);
                 foreach (var id in stale)
                 {
@@ -380,7 +380,7 @@ public sealed class VoiceService : IDisposable
                     SpeakingChanged?.Invoke(id, false);
                 }
             }
-            if (_localSpeaking && (now - _lastLocalSend).TotalMilliseconds > hangoverMs)
+            if (_localSpeaking && (now - _lastLocalSend).TotalMilliseconds > HangoverMs)
                 SetLocalSpeaking(false);
         }
     }

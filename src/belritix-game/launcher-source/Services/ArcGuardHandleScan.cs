@@ -27,6 +27,9 @@ namespace Torsario.Launcher.Services
             "Realtek", "Dell", "Lenovo", "Hewlett", "ASUS", "ASUSTeK", "Gigabyte", "MSI", "TeamViewer", "AnyDesk",
             "Malwarebytes", "ESET", "Kaspersky", "Avast", "AVG", "Bitdefender", "McAfee", "Norton", "NortonLifeLock", "Symantec", "Dr.Web", "Comodo"
         };
+        // yayinci adinda tam kelime olarak gecmeli ("Intel" -> "IntelliHack" degil)
+        static readonly Regex _publisherWord = new(@"(?<![\p{L}\p{N}])(?:" + string.Join("|", _publisherAllow.Select(Regex.Escape))
+            + @")(?![\p{L}\p{N}])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 
         const uint PROCESS_VM_OPERATION = 0x0008;
         const uint PROCESS_VM_READ = 0x0010;
@@ -247,9 +250,7 @@ namespace Torsario.Launcher.Services
 
         static bool AllowedPublisher(string subject)
         {
-            // yayinci adinda tam kelime olarak gecmeli ("Intel" -> "IntelliHack" degil)
-            return !string.IsNullOrEmpty(subject) && _publisherAllow.Any(p =>
-                Regex.IsMatch(subject, @"(?<![\p{L}\p{N}])" + Regex.Escape(p) + @"(?![\p{L}\p{N}])", RegexOptions.IgnoreCase));
+            return !string.IsNullOrEmpty(subject) && _publisherWord.IsMatch(subject);
         }
 
         static bool SameFolderAsSelf(string path)
