@@ -295,7 +295,7 @@ public partial class App : Application
             shellFactory: () => new ShellViewModel(session, games, catalog, updater, launcher, store, installPicker, auth, social, userSettings,
                 quit: () =>
                 {
-                    ArcGuardHeartbeat.SetLauncherExitReason("user_quit");
+                    ArcGuardHeartbeat.SetLauncherExitReason(ArcGuardHeartbeat.ExitReasons.UserQuit);
                     _tray?.ExitApp();
                 }, voice: voiceVm, community: communityVm, hero2008Maint: hero2008Maint, social2008: social2008,
                 discord: discordLink, support: support, referral: referral),
@@ -321,7 +321,7 @@ public partial class App : Application
         SessionNotice.Received += info => window.Dispatcher.BeginInvoke(() => {
             try { var (title, body) = SessionNotice.Texts(info); ConfirmWindow.Alert(title, body); } catch { }
         });
-        SessionEnding += (_, _) => ArcGuardHeartbeat.SetLauncherExitReason("windows_shutdown");
+        SessionEnding += (_, _) => ArcGuardHeartbeat.SetLauncherExitReason(ArcGuardHeartbeat.ExitReasons.WindowsShutdown);
         // Kapanırken ArcGuard'ı durdur.
         Exit += (_, _) => { ArcGuardHeartbeat.StopAllForLauncherExit(TimeSpan.FromMilliseconds(1500)); _guardTray?.Dispose(); _guardTray = null; };
 
@@ -553,7 +553,7 @@ private async Task CheckForUpdateAndNotifyAsync(LauncherUpdateService updater, W
             return;
         }
 
-        ArcGuardHeartbeat.SetLauncherExitReason("language");
+        ArcGuardHeartbeat.SetLauncherExitReason(ArcGuardHeartbeat.ExitReasons.Language);
         if (_tray != null) _tray.ExitApp(); else Shutdown();
     }
 

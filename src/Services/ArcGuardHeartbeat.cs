@@ -137,8 +137,8 @@ public sealed class ArcGuardHeartbeat
             if (Interlocked.Exchange(ref hb._stopped, 1) != 0) continue;
             try { hb._proc.Exited -= hb.OnExited; } catch { }
             try { hb._cts.Cancel(); } catch { }
-            var account = hb._bearerToken ?? "@" + hb._account;
-            if (!sent.Add(account)) continue;
+            var accountKey = hb._bearerToken ?? "@" + hb._account;
+            if (!sent.Add(accountKey)) continue;
             tasks.Add(Task.Run(() => hb.SendStoppedAsync(reason)));
         }
         if (tasks.Count > 0)
@@ -311,7 +311,7 @@ public sealed class ArcGuardHeartbeat
     {
         try
         {
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+            using var cts = new CancellationTokenSource(BeatTimeout);
             return await PostAsync("stopped", cts.Token, null, reason, exitCode);
         }
         catch (Exception)

@@ -112,7 +112,7 @@ public sealed class HeroIconService
         int n3 = 4 + meta;
         if (b[n3] != 'N' || b[n3 + 1] != 'T' || b[n3 + 2] != 'F' || b[n3 + 3] != 0x03) return null;
         int w = BitConverter.ToInt32(b, n3 + 4), h = BitConverter.ToInt32(b, n3 + 8);
-        uint at = BitConverter.ToUInt32(b, n3 + 12);
+        uint format = BitConverter.ToUInt32(b, n3 + 12);
         if (w < 4 || h < 4 || w > MaxAtlasSide || h > MaxAtlasSide) return null;
         int blocks = n3 + 20;
         var fourcc = System.Text.Encoding.ASCII.GetString(b, n3 + 12, 4);
@@ -144,21 +144,21 @@ public sealed class HeroIconService
             return new Texture { Bgra = dst, W = w, H = h };
         }
 
-        int bpp = at switch { 21 or 22 => 4, 23 or 25 or 26 => 2, _ => 0 };
+        int bpp = format switch { 21 or 22 => 4, 23 or 25 or 26 => 2, _ => 0 };
         if (bpp == 0) return null;
         if (blocks + (long)w * h * bpp > b.Length) return null;
         for (int i = 0, k = blocks; i < w * h; i++, k += bpp)
         {
             int di = i * 4;
-            switch (at)
+            switch (format)
             {
                 case 21: dst[di] = b[k]; dst[di + 1] = b[k + 1]; dst[di + 2] = b[k + 2]; dst[di + 3] = b[k + 3]; break;
                 case 22: dst[di] = b[k]; dst[di + 1] = b[k + 1]; dst[di + 2] = b[k + 2]; dst[di + 3] = 255; break;
                 default:
                     {
                         int p = b[k] | (b[k + 1] << 8);
-                        if (at == 23) { int r = (p >> 11) & 0x1F, g = (p >> 5) & 0x3F, bb = p & 0x1F; dst[di] = (byte)((bb << 3) | (bb >> 2)); dst[di + 1] = (byte)((g << 2) | (g >> 4)); dst[di + 2] = (byte)((r << 3) | (r >> 2)); dst[di + 3] = 255; }
-                        else if (at == 25) { int a = (p >> 15) & 1, r = (p >> 10) & 0x1F, g = (p >> 5) & 0x1F, bb = p & 0x1F; dst[di] = (byte)((bb << 3) | (bb >> 2)); dst[di + 1] = (byte)((g << 3) | (g >> 2)); dst[di + 2] = (byte)((r << 3) | (r >> 2)); dst[di + 3] = (byte)(a * 255); }
+                        if (format == 23) { int r = (p >> 11) & 0x1F, g = (p >> 5) & 0x3F, bb = p & 0x1F; dst[di] = (byte)((bb << 3) | (bb >> 2)); dst[di + 1] = (byte)((g << 2) | (g >> 4)); dst[di + 2] = (byte)((r << 3) | (r >> 2)); dst[di + 3] = 255; }
+                        else if (format == 25) { int a = (p >> 15) & 1, r = (p >> 10) & 0x1F, g = (p >> 5) & 0x1F, bb = p & 0x1F; dst[di] = (byte)((bb << 3) | (bb >> 2)); dst[di + 1] = (byte)((g << 3) | (g >> 2)); dst[di + 2] = (byte)((r << 3) | (r >> 2)); dst[di + 3] = (byte)(a * 255); }
                         else { int a = (p >> 12) & 0xF, r = (p >> 8) & 0xF, g = (p >> 4) & 0xF, bb = p & 0xF; dst[di] = (byte)(bb * 17); dst[di + 1] = (byte)(g * 17); dst[di + 2] = (byte)(r * 17); dst[di + 3] = (byte)(a * 17); }
                         break;
                     }
@@ -215,7 +215,7 @@ public sealed class HeroIconService
             {
                 float u0 = BitConverter.ToSingle(b, end), v0 = BitConverter.ToSingle(b, end + 4);
                 float u1 = BitConverter.ToSingle(b, end + 8), v1 = BitConverter.ToSingle(b, end + 12);
-                if (Ok(u0) && Ok(v0) && Ok(u1) && Ok(v1) && dxt.IndexOf('\\') >= 0)
+                if (IsPlausibleUv(u0) && IsPlausibleUv(v0) && IsPlausibleUv(u1) && IsPlausibleUv(v1) && dxt.IndexOf('\\') >= 0)
                     outl.Add(new UifEntry(dxt, u0, v0, u1, v1));
             }
             pos = end;
@@ -223,7 +223,7 @@ public sealed class HeroIconService
         return outl;
     }
 
-    private static bool Ok(float f) => !float.IsNaN(f) && !float.IsInfinity(f) && f >= -0.01f && f <= 4.01f;
+    private static bool IsPlausibleUv(float f) => !float.IsNaN(f) && !float.IsInfinity(f) && f >= -0.01f && f <= 4.01f;
 
     private static readonly int[] AtlasWidths = { 32, 64, 128, 256, 512, 1024 };
     private static int SnapWidth(double v)
@@ -249,22 +249,22 @@ public sealed class HeroIconService
         int sig = IndexOf(b, n3, "NTF");
         if (sig < 0) sig = IndexOf(b, 0, "NTF");
         if (sig < 0) return null;
-        // find DXT block start
-        int blocks = -1; string fourcc = "";
+        // find the DXT fourcc
+        int fourccPos = -1; string fourcc = "";
         foreach (var tag in new[] { "DXT1", "DXT2", "DXT3", "DXT4", "DXT5" })
         {
             int t = IndexOf(b, sig, tag);
-            if (t >= 0 && (blocks < 0 || t < blocks)) { blocks = t; fourcc = tag; }
+            if (t >= 0 && (fourccPos < 0 || t < fourccPos)) { fourccPos = t; fourcc = tag; }
         }
-        if (blocks < 0) return null;
+        if (fourccPos < 0) return null;
         // atlas dims: width then height right before the fourcc; fall back to UV-implied width
         int w = widthHint, h = 0;
-        if (blocks - 8 >= 0)
+        if (fourccPos - 8 >= 0)
         {
-            int hw = BitConverter.ToInt32(b, blocks - 8), hh = BitConverter.ToInt32(b, blocks - 4);
+            int hw = BitConverter.ToInt32(b, fourccPos - 8), hh = BitConverter.ToInt32(b, fourccPos - 4);
             if (hw >= 4 && hw <= 4096 && hh >= 4 && hh <= 4096) { w = hw; h = hh; }
         }
-        int start = blocks + 8;
+        int start = fourccPos + 8;
         int avail = b.Length - start;
         if (avail <= 0) return null;
         bool dxt1 = fourcc == "DXT1";

@@ -7,7 +7,7 @@ namespace Torsario.Launcher.Services;
 
 /// <summary>
 /// Per-character map of pinned conversation ids, persisted at
-/// %AppData%\ArcheisttGames\Launcher\pins.json. Kept as plain AppData JSON, loaded once at startup
+/// %AppData%\TorsarioGames\Launcher\pins.json. Kept as plain AppData JSON, loaded once at startup
 /// and written on change.
 /// </summary>
 public sealed class PinnedConversationStore

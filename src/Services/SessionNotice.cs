@@ -105,19 +105,19 @@ public static class SessionNotice
         var now = DateTime.UtcNow;
         lock (_gate)
         {
-            bool recentlyClosed = _lastShown.TryGetValue(info.Kind, out var prev)
+            bool recentlyShown = _lastShown.TryGetValue(info.Kind, out var prev)
                 && now - prev < SameEventWindow;
 
             if (info.At is null)
             {
                 // Zamansız tanı: aynı tür iki bildirim arası en az 10 dakika.
-                if (recentlyClosed) return;
+                if (recentlyShown) return;
             }
             else
             {
                 // Olay kimliği tür + zaman + hesaptır; aynı olay bir kez gösterilir.
                 var id = info.Kind + "|" + info.At.Value.ToUnixTimeSeconds() + "|" + info.Account;
-                if (!_seen.Add(id) || (recentlyClosed && info.SessionClosed)) return;
+                if (!_seen.Add(id) || (recentlyShown && info.SessionClosed)) return;
             }
             _lastShown[info.Kind] = now;
         }

@@ -10,14 +10,14 @@ public sealed class SocialService
 {
     private readonly HttpClient _http;
     private readonly string _baseUrl;
-    private readonly Func<string> _token;
+    private readonly Func<string> _tokenProvider;
     private readonly string _secret;
 
     public SocialService(HttpClient http, string baseUrl, Func<string> tokenProvider, string? hmacSecret = null)
     {
         _http = http;
         _baseUrl = (baseUrl ?? "").TrimEnd();
-        _token = tokenProvider;
+        _tokenProvider = tokenProvider;
         _secret = hmacSecret ?? "";
     }
 
@@ -33,7 +33,7 @@ public sealed class SocialService
     /// <summary>Bir istekte 401 alındığında (community yolları hariç) tetiklenir.</summary>
     public Action? OnUnauthorized { get; set; }
 
-    public bool HasToken => Enabled() && !string.IsNullOrEmpty(_token());
+    public bool HasToken => Enabled() && !string.IsNullOrEmpty(_tokenProvider());
 
     public async Task<CharBrief?> GetMeAsync(CancellationToken ct = default)
     {
@@ -140,11 +140,11 @@ public sealed class SocialService
     }
 
     /// <summary>Varlık gönderme (B-Cash) — imzalı istek, data:{sent}.</summary>
-    public async Task<(bool Ok, long Sent, string Msg)> SendCashAsync(int toId, long amount, CancellationToken ct = default)
+    public async Task<(bool Ok, long Sent, string Code)> SendCashAsync(int toId, long amount, CancellationToken ct = default)
     {
         var nonce = Guid.NewGuid().ToString("N");
-        var (ok, data, msg) = await PostSignedAsync("/social/cash/send", new { to_id = toId, amount, nonce }, ct);
-        return (ok, ok && data is { ValueKind: JsonValueKind.Object } d ? GetLong(d, "sent") : 0L, msg);
+        var (ok, data, code) = await PostSignedAsync("/social/cash/send", new { to_id = toId, amount, nonce }, ct);
+        return (ok, ok && data is { ValueKind: JsonValueKind.Object } d ? GetLong(d, "sent") : 0L, code);
     }
 
     public async Task<bool> GetMaintenanceAsync(string game, CancellationToken ct = default)
@@ -531,7 +531,7 @@ public sealed class SocialService
 
     private void AddAuth(HttpRequestMessage req)
     {
-        var token = _token();
+        var token = _tokenProvider();
         if (!string.IsNullOrEmpty(token))
             req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
     }

@@ -96,7 +96,7 @@ namespace Torsario.Launcher.Services
         private void Quit()
         {
             if (!GameRunningGuard.ConfirmExit()) return;
-            ArcGuardHeartbeat.SetLauncherExitReason("user_quit");
+            ArcGuardHeartbeat.SetLauncherExitReason(ArcGuardHeartbeat.ExitReasons.UserQuit);
             ExitApp();
         }
 

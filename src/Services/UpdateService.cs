@@ -217,7 +217,7 @@ public sealed class UpdateService(
                                                double pctFrom, double pctTo, CancellationToken ct)
     {
         var pctMid = pctFrom + (pctTo - pctFrom) * DownloadShare;
-        double acp(double p) => pctFrom + (pctMid - pctFrom) * p / 100.0;
+        double scaleDownload(double p) => pctFrom + (pctMid - pctFrom) * p / 100.0;
 
         // Arşiv geçici dizine iner, bütünlüğü doğrulanır, sonra açılır; indirilen geçici
         // dosya açıldıktan ya da iş yarıda kaldıktan sonra silinir (geçici dizin küçük tutulur).
@@ -241,7 +241,7 @@ public sealed class UpdateService(
                     await dst.WriteAsync(buffer.AsMemory(0, read), ct);
                     done += read;
                     var p = total > 0 ? Math.Min(99.0, done * 100.0 / total) : 0;
-                    progress.Report(new UpdateProgress { Percent = acp(p), Status = statusLabel,
+                    progress.Report(new UpdateProgress { Percent = scaleDownload(p), Status = statusLabel,
                                                          BytesReceived = done, TotalBytes = total });
                 }
             }
@@ -254,7 +254,7 @@ public sealed class UpdateService(
             }
 
             progress.Report(new UpdateProgress { Percent = pctMid, Status = Loc.T("Dosyalar çıkarılıyor...") });
-            ExtractSevenZip(pkg, installDir, progress, pctMid, pctTo, ct);
+            ExtractArchive(pkg, installDir, progress, pctMid, pctTo, ct);
         }
         finally { try { File.Delete(pkg); } catch { } }
     }
@@ -266,9 +266,9 @@ public sealed class UpdateService(
     }
 
     /// <summary>Arşivi SharpCompress ile açar.</summary>
-    private static void ExtractSevenZip(string archivePath, string destDir,
-                                        IProgress<UpdateProgress> progress,
-                                        double pctFrom, double pctTo, CancellationToken ct)
+    private static void ExtractArchive(string archivePath, string destDir,
+                                       IProgress<UpdateProgress> progress,
+                                       double pctFrom, double pctTo, CancellationToken ct)
     {
         using var archive = ArchiveFactory.Open(archivePath);
         var entryCount = archive.Entries.Count(e => !e.IsDirectory);

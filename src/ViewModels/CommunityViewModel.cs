@@ -130,7 +130,7 @@ public sealed class CommunityViewModel : ObservableObject
 
         MemberEquipCommand = new RelayCommand(p => { if (p is CommunityMemberVm m) FriendsVm?.ShowEquipmentFor(m.CharId, m.Name); });
         MemberDmCommand = new RelayCommand(p => { if (p is CommunityMemberVm m) _ = OpenMemberDm(m); });
-        MemberCallCommand = new RelayCommand(p => { if (p is CommunityMemberVm m) CallFriendById(m.CharId, m.Name); });
+        MemberCallCommand = new RelayCommand(p => { if (p is CommunityMemberVm m) CallFriendByName(m.CharId, m.Name); });
         MemberAddFriendCommand = new RelayCommand(p => { if (p is CommunityMemberVm m) _ = FriendsVm?.AddFriendAsync(m.CharId); });
 
         ToggleMuteChannelCommand = new RelayCommand(p =>
@@ -524,7 +524,7 @@ public sealed class CommunityViewModel : ObservableObject
     // --- member list context menu ---
     public void MenuEquip(CommunityMemberVm m) => FriendsVm?.ShowEquipmentFor(m.CharId, m.Name);
     public void MenuDm(CommunityMemberVm m) => _ = OpenMemberDm(m);
-    public void MenuCall(CommunityMemberVm m) => CallFriendById(m.CharId, m.Name);
+    public void MenuCall(CommunityMemberVm m) => CallFriendByName(m.CharId, m.Name);
     public void MenuAddFriend(CommunityMemberVm m) => _ = FriendsVm?.AddFriendAsync(m.CharId);
     public void MenuToggleIgnore(CommunityMemberVm m)
     {
@@ -1123,7 +1123,7 @@ public sealed class CommunityViewModel : ObservableObject
     }
 
     /// <summary>Ada göre topluluk arkadaş listesinde bulunan oyuncuyu arar; arkadaş değilse uyarı gösterir.</summary>
-    public void CallFriendById(long friendCharId, string name)
+    public void CallFriendByName(long friendCharId, string name)
     {
         var f = Friends.FirstOrDefault(x => string.Equals(x.Name, name, StringComparison.OrdinalIgnoreCase));
         if (f is not null) { _ = StartCall(f); return; }

@@ -107,7 +107,7 @@ public sealed class EquipmentViewModel : ObservableObject
     public ObservableCollection<EquipSlotItem> WeaponSlots { get; } = new();
     public ObservableCollection<EquipSlotItem> PetSlots { get; } = new();
     public ObservableCollection<EquipSlotItem> HtSlots { get; } = new();
-    public ObservableCollection<EquipSlotItem> AccSlots { get; } = new();
+    public ObservableCollection<EquipSlotItem> SecondAccessorySlots { get; } = new();
     public ObservableCollection<EquipSlotItem> InventorySlots { get; } = new();
 
     // ---- live account search suggestions ------------------------------------
@@ -270,7 +270,7 @@ public sealed class EquipmentViewModel : ObservableObject
             BuildSlots(WeaponSlots, WeaponLayout, bySlot);
             BuildSlots(PetSlots, PetLayout, bySlot);
             BuildSlots(HtSlots, _opt.HtLayout, bySlot);
-            if (_opt.ShowSecondAccessory) BuildSlots(AccSlots, AccLayout, bySlot);
+            if (_opt.ShowSecondAccessory) BuildSlots(SecondAccessorySlots, SecondAccessoryLayout, bySlot);
             // Carried inventory on top (2008: the whole bag + treasure chest, 396 slots).
             foreach (var it in data.Items.Where(i => _opt.IsInventorySlot(i.Slot)).OrderBy(i => i.Slot))
             {
@@ -315,7 +315,7 @@ public sealed class EquipmentViewModel : ObservableObject
     {
         Slots.Clear();
         ArmorSlots.Clear(); AccessorySlots.Clear(); WeaponSlots.Clear();
-        PetSlots.Clear(); HtSlots.Clear(); AccSlots.Clear(); InventorySlots.Clear();
+        PetSlots.Clear(); HtSlots.Clear(); SecondAccessorySlots.Clear(); InventorySlots.Clear();
     }
 
     private void ApplyChar(CharInfo c)
@@ -357,5 +357,5 @@ public sealed class EquipmentViewModel : ObservableObject
     private static readonly (int, string)[] PetLayout = { (10, "Evcil") };
     private static readonly (int, string)[] AccessoryLayout = { (5, "Küpe"), (6, "Tılsım"), (7, "Bileklik"), (8, "Yüzük") };
     private static readonly (int, string)[] WeaponLayout = { (3, "Silah"), (4, "Silah 2") };
-    private static readonly (int, string)[] AccLayout = { (312, "Taş"), (313, "Büyü"), (314, "Küre"), (315, "Tablet") };
+    private static readonly (int, string)[] SecondAccessoryLayout = { (312, "Taş"), (313, "Büyü"), (314, "Küre"), (315, "Tablet") };
 }

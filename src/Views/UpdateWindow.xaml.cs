@@ -51,7 +51,7 @@ public partial class UpdateWindow : Window
             StatusText.Text = applyingText;
             LauncherUpdateService.EnsureProcessExit(TimeSpan.FromSeconds(3));
             // Mark this exit as the update restart.
-            ArcGuardHeartbeat.SetLauncherExitReason("update");
+            ArcGuardHeartbeat.SetLauncherExitReason(ArcGuardHeartbeat.ExitReasons.Update);
             if (_cleanShutdown != null) _cleanShutdown();
             else Application.Current.Shutdown();
         }

@@ -50,9 +50,9 @@ public sealed class SocialTests(StubApi api)
         Assert.Equal(start - 110, (await a.GetCashAsync()).Balance);
         Assert.Equal(start + 105, (await b.GetCashAsync()).Balance); // %5 komisyon (5,5) aşağı yuvarlanır
 
-        Assert.Equal("insufficient_cash", (await a.SendCashAsync(b.ActiveCharId, start)).Msg);
+        Assert.Equal("insufficient_cash", (await a.SendCashAsync(b.ActiveCharId, start)).Code);
         var myOther = (await a.GetCharactersAsync())[1];
-        Assert.Equal("cash_self", (await a.SendCashAsync(myOther.Id, 1)).Msg);
+        Assert.Equal("cash_self", (await a.SendCashAsync(myOther.Id, 1)).Code);
     }
 
     [Fact]
