@@ -136,8 +136,7 @@ public partial class App : Application
             try
             {
                 // Açık olan örneğe pencereyi öne getirmesini bildir.
-                var ev = EventWaitHandle.OpenExisting(SingleInstanceName + "_show");
-                ev.Set();
+                EventWaitHandle.OpenExisting(SingleInstanceName + "_show").Set();
             }
             catch { /* Event yok — yalnız süreci sonlandır */ }
             Shutdown();

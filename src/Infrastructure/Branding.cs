@@ -257,8 +257,7 @@ namespace Torsario.Launcher.Infrastructure
         public static ImageSource ByName(string name)
         {
             if (string.IsNullOrWhiteSpace(name)) return null;
-            var key = name.Trim().ToLowerInvariant();
-            switch (key)
+            switch (name.Trim().ToLowerInvariant())
             {
                 case "archguardlogo": case "archguard": return ArchGuardLogo;
                 case "arcguardlogo":  case "arcguard":  return ArcGuardLogo;

@@ -95,8 +95,8 @@ public sealed class SavedAccountsStore
         public string? Email { get; set; }
         public int UserType { get; set; }
         public int Hero2008UserType { get; set; } = -1; // -1: not stored / not yet resolved
-        public string? Token { get; set; }            // encrypted Hero2008 session token
-        public string? Hero2008Token { get; set; }    // encrypted API token
+        public string? Token { get; set; }            // encrypted API session token
+        public string? Hero2008Token { get; set; }    // encrypted Hero2008 session token
         public string? GameToken { get; set; }    // encrypted game-login token
         public DateTime LastUsed { get; set; }
 

@@ -58,24 +58,24 @@ public static class ShortcutRepair
                 {
                     if (!File.Exists(lnk) || !IsStale(lnk, exeWrite)) continue;
 
-                    dynamic sc0 = shell.CreateShortcut(lnk);
-                    if (!string.Equals(Path.GetFullPath((string)sc0.TargetPath), Path.GetFullPath(exe),
+                    dynamic original = shell.CreateShortcut(lnk);
+                    if (!string.Equals(Path.GetFullPath((string)original.TargetPath), Path.GetFullPath(exe),
                                        StringComparison.OrdinalIgnoreCase))
                         continue;
 
                     var repaired = Path.Combine(Path.GetTempPath(), "arch-" + Guid.NewGuid().ToString("N") + ".lnk");
-                    dynamic sc = shell.CreateShortcut(repaired);
-                    sc.TargetPath = exe;
-                    sc.WorkingDirectory = Path.GetDirectoryName(exe);
-                    sc.IconLocation = exe + ",0";
-                    var args = (string)sc0.Arguments;
-                    if (!string.IsNullOrEmpty(args)) sc.Arguments = args;
-                    var desc = (string)sc0.Description;
-                    if (!string.IsNullOrEmpty(desc)) sc.Description = desc;
-                    var hotkey = (string)sc0.Hotkey;
-                    if (!string.IsNullOrEmpty(hotkey)) sc.Hotkey = hotkey;
-                    sc.WindowStyle = sc0.WindowStyle;
-                    sc.Save();
+                    dynamic rebuilt = shell.CreateShortcut(repaired);
+                    rebuilt.TargetPath = exe;
+                    rebuilt.WorkingDirectory = Path.GetDirectoryName(exe);
+                    rebuilt.IconLocation = exe + ",0";
+                    var args = (string)original.Arguments;
+                    if (!string.IsNullOrEmpty(args)) rebuilt.Arguments = args;
+                    var desc = (string)original.Description;
+                    if (!string.IsNullOrEmpty(desc)) rebuilt.Description = desc;
+                    var hotkey = (string)original.Hotkey;
+                    if (!string.IsNullOrEmpty(hotkey)) rebuilt.Hotkey = hotkey;
+                    rebuilt.WindowStyle = original.WindowStyle;
+                    rebuilt.Save();
                     try
                     {
                         File.Copy(repaired, lnk, overwrite: true);

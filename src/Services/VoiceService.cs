@@ -125,20 +125,20 @@ public sealed class VoiceService : IDisposable
     // ---------- outbound ----------
     private void SendHandshake(string token, string channel, string name)
     {
-        var ms = new List<byte>();
-        ms.AddRange(System.Text.Encoding.ASCII.GetBytes("AVC1"));
-        AppendStr(ms, token);
-        AppendStr(ms, channel);
-        AppendStr(ms, name);
-        lock (_writeLock) _stream!.Write(ms.ToArray(), 0, ms.Count);
+        var bytes = new List<byte>();
+        bytes.AddRange(System.Text.Encoding.ASCII.GetBytes("AVC1"));
+        AppendStr(bytes, token);
+        AppendStr(bytes, channel);
+        AppendStr(bytes, name);
+        lock (_writeLock) _stream!.Write(bytes.ToArray(), 0, bytes.Count);
     }
 
-    private static void AppendStr(List<byte> ms, string s)
+    private static void AppendStr(List<byte> bytes, string s)
     {
         var b = System.Text.Encoding.UTF8.GetBytes(s ?? "");
-        ms.Add((byte)(b.Length >> 8));
-        ms.Add((byte)(b.Length & 0xFF));
-        ms.AddRange(b);
+        bytes.Add((byte)(b.Length >> 8));
+        bytes.Add((byte)(b.Length & 0xFF));
+        bytes.AddRange(b);
     }
 
     private void WriteFrame(byte type, byte[] payload, int payloadLen)
@@ -425,7 +425,7 @@ public sealed class VoiceService : IDisposable
     {
         public readonly BufferedWaveProvider Buffer;
         public readonly ISampleProvider Sample;
-        public readonly OpusDecoder Decoder = new(48000, 1);
+        public readonly OpusDecoder Decoder = new(SampleRate, 1);
         public readonly short[] Pcm = new short[5760]; // 120 ms @ 48 kHz mono — more than any Opus frame
         public Speaker(uint id)
         {

@@ -149,10 +149,10 @@ public sealed class FriendsViewModel : ObservableObject
     public bool IsUnavailable => !IsAvailable;
     public bool IsListVisible => IsAvailable && ActiveFriend == null;
     public bool IsChatVisible => IsAvailable && ActiveFriend != null;
-    private int _friendsTab; public int FriendsTab { get => _friendsTab; set { if (SetProperty(ref _friendsTab, value)) { OnPropertyChanged(nameof(IsTabOnline)); OnPropertyChanged(nameof(IsTabAll)); OnPropertyChanged(nameof(IsTabPending)); OnPropertyChanged(nameof(IsTabAdd)); } } }
+    private int _friendsTab; public int FriendsTab { get => _friendsTab; set { if (SetProperty(ref _friendsTab, value)) { OnPropertyChanged(nameof(IsTabOnline)); OnPropertyChanged(nameof(IsTabAll)); OnPropertyChanged(nameof(IsTabMessages)); OnPropertyChanged(nameof(IsTabAdd)); } } }
     public bool IsTabOnline => _friendsTab == 0;
     public bool IsTabAll => _friendsTab == 1;
-    public bool IsTabPending => _friendsTab == 2;
+    public bool IsTabMessages => _friendsTab == 2;
     public bool IsTabAdd => _friendsTab == 3;
     private string _myName = ""; public string MyName { get => _myName; private set => SetProperty(ref _myName, value); }
     private CharacterItem? _activeCharacter; public CharacterItem? ActiveCharacter { get => _activeCharacter; private set => SetProperty(ref _activeCharacter, value); }

@@ -123,7 +123,7 @@ public sealed class GamePanelViewModel : ObservableObject
     public ImageSource? LogoSource { get; }
     public bool HasLogo => LogoSource is not null;
     public ImageSource? Logo2Source => Game.Code == "archko" ? Branding.ArchKoLogo2 : Game.IsHero2008 ? Branding.HeroLogo2008 : Branding.Logo2;
-    public ImageSource? HeroBg2Source => Game.Code == "archko" ? Branding.ArchKoBg : Game.IsHero2008 ? Branding.LoginBg2008 : Branding.HeroBg2;
+    public ImageSource? PanelBgSource => Game.Code == "archko" ? Branding.ArchKoBg : Game.IsHero2008 ? Branding.LoginBg2008 : Branding.HeroBg2;
     public ImageSource? HomeBgSource => Game.Code == "archko" ? Branding.ArchKoBg : Game.IsHero2008 ? Branding.LoginBg2008 : Branding.HeroBg;
     public bool ShowEquipmentTab => Game.Code == "hero" || (Game.IsHero2008 && EquipmentVm is not null);
 
@@ -882,8 +882,7 @@ public sealed class GamePanelViewModel : ObservableObject
         Color color;
         try
         {
-            var obj = ColorConverter.ConvertFromString(hex);
-            color = obj is Color c ? c : fallback;
+            color = ColorConverter.ConvertFromString(hex) is Color c ? c : fallback;
         }
         catch { color = fallback; }
         var brush = new SolidColorBrush(Color.FromArgb(alpha, color.R, color.G, color.B));

@@ -54,8 +54,8 @@ public sealed class LoginViewModel : ObservableObject
         // Token sign-in: with a saved portal token and/or 2008 token the session is restored
         // directly, without calling /login.
         var portalToken = e.PlainToken;
-        var hero2008 = e.PlainHero2008Token;
-        if (string.IsNullOrEmpty(portalToken) && string.IsNullOrEmpty(hero2008))
+        var hero2008Token = e.PlainHero2008Token;
+        if (string.IsNullOrEmpty(portalToken) && string.IsNullOrEmpty(hero2008Token))
         {
             // No tokens saved for this account: fall back to a normal login prefilled with the
             // username so the user only has to retype the password.
@@ -65,10 +65,10 @@ public sealed class LoginViewModel : ObservableObject
 
         var account = e.ToAccount();
         if (_auth is Services.ApiAuthService api)
-            api.RestoreSession(portalToken, hero2008);
+            api.RestoreSession(portalToken, hero2008Token);
         _session.SignIn(account);
-        _remember.Save(account, portalToken, hero2008);
-        _saved.Upsert(account, portalToken, hero2008);
+        _remember.Save(account, portalToken, hero2008Token);
+        _saved.Upsert(account, portalToken, hero2008Token);
         LoginSucceeded?.Invoke();
     }
 

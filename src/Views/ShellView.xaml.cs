@@ -30,8 +30,7 @@ public partial class ShellView : UserControl
     private void WireVoiceBridge()
     {
         if (_voiceWired) return;
-        object d = DataContext;
-        if (d is not ShellViewModel vm) return;
+        if (DataContext is not ShellViewModel vm) return;
         if (vm.Community == null) return;
         _voiceWired = true;
 
