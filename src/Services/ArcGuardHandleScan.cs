@@ -133,18 +133,17 @@ namespace Torsario.Launcher.Services
             if (list == null) return;
 
             // sureç basina birlestir: [owner] -> hedefe erisimler
-            var per = new Dictionary<int, List<(IntPtr h, uint access)>>();
+            var handlesByOwner = new Dictionary<int, List<(IntPtr h, uint access)>>();
             foreach (var e in list)
             {
                 if ((e.GrantedAccess & VM_ANY) == 0) continue;
                 int owner = (int)e.UniqueProcessId;
                 if (owner == self || owner == gamePid || owner <= 4) continue;
-                if (!per.TryGetValue(owner, out var l)) per[owner] = l = new();
+                if (!handlesByOwner.TryGetValue(owner, out var l)) handlesByOwner[owner] = l = new();
                 l.Add((e.HandleValue, e.GrantedAccess));
             }
-            foreach (var (ownerI, handles) in per)
+            foreach (var (owner, handles) in handlesByOwner)
             {
-                int owner = ownerI;
                 try
                 {
                     var path = ProcessPath(owner);

@@ -15,7 +15,7 @@ internal static class UserSecret
     {
         if (string.IsNullOrEmpty(plain)) return null;
         var dataBlob = Run(Encoding.UTF8.GetBytes(plain), protect: true);
-        return dataBlob is null ? (string?)null : Convert.ToBase64String(dataBlob);
+        return dataBlob is null ? null : Convert.ToBase64String(dataBlob);
     }
 
     /// <summary>DPAPI şifre çözme; çözülemezse null.</summary>
@@ -26,7 +26,7 @@ internal static class UserSecret
         {
             var encrypted = Convert.FromBase64String(protectedBase64);
             var dataBlob = Run(encrypted, protect: false);
-            return dataBlob is null ? (string?)null : Encoding.UTF8.GetString(dataBlob);
+            return dataBlob is null ? null : Encoding.UTF8.GetString(dataBlob);
         }
         catch
         {

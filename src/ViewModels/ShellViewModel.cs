@@ -194,11 +194,11 @@ public sealed class ShellViewModel : ObservableObject
                 EquipmentOptions.Hero2008);
         }
 
-        bool heroFeatureStaff = session.CurrentAccount?.IsHero2008Staff == true;
+        bool hero2008Staff = session.CurrentAccount?.IsHero2008Staff == true;
 
         foreach (GameDefinition g in games)
         {
-            if (g.StaffOnly && !(g.IsHero2008 ? heroFeatureStaff : staff))
+            if (g.StaffOnly && !(g.IsHero2008 ? hero2008Staff : staff))
             {
                 continue;
             }
@@ -207,11 +207,10 @@ public sealed class ShellViewModel : ObservableObject
                 ? PrepareHero2008LaunchAsync
                 : null;
 
-            bool hero291NeedsTokenRefresh = g.IsHero2008 && string.IsNullOrEmpty(auth.Hero2008Token);
+            bool hero2008RealmBlocked = g.IsHero2008 && string.IsNullOrEmpty(auth.Hero2008Token);
 
-            var gameForService = g;
             Action<System.Diagnostics.Process>? afterProcess = g.Code == "hero2008"
-                ? p => ArcGuardHeartbeat.Start(gameForService.Code, p, auth,
+                ? p => ArcGuardHeartbeat.Start(g.Code, p, auth,
                     shellAccount ?? session.CurrentAccount?.Username,
                     shellToken ?? auth.Hero2008Token)
                 : null;
@@ -223,10 +222,10 @@ public sealed class ShellViewModel : ObservableObject
             if (g.IsHero2008)
             {
                 Hero2008MaintenanceReader? reader = hero2008Maint;
-                if (!hero291NeedsTokenRefresh && reader is not null)
+                if (!hero2008RealmBlocked && reader is not null)
                 {
                     maintenanceCheck = _ => reader.IsOnAsync();
-                    maintenanceBypass = heroFeatureStaff;
+                    maintenanceBypass = hero2008Staff;
                     maintenanceMessageProvider = maintenanceBypass
                         ? () => Loc.T("Bakım modu açık — yönetici olarak girebilirsin.")
                         : () => Hero2008MaintenanceReader.DisplayMessage(reader.Last);
@@ -257,7 +256,7 @@ public sealed class ShellViewModel : ObservableObject
                 (gc, id) => social.GetPatchTextAsync(gc, id),
                 community,
                 ticketFunc,
-                hero291NeedsTokenRefresh,
+                hero2008RealmBlocked,
                 afterProcess,
                 maintenanceBypass,
                 maintenanceMessageProvider));
@@ -776,8 +775,7 @@ public sealed class ShellViewModel : ObservableObject
     /// </summary>
     private async Task<LaunchTicket> PrepareHero2008LaunchAsync(string language)
     {
-        PlayTicketResult? result = await _auth.GetPlayTicketAsync(language);
-        PlayTicketResult t = result ?? throw new InvalidOperationException(
+        PlayTicketResult t = await _auth.GetPlayTicketAsync(language) ?? throw new InvalidOperationException(
             Loc.T("Sunucuya ulaşılamadı, lütfen tekrar dene."));
 
         if (string.Equals(t.RefusedCode, "session_expired", StringComparison.OrdinalIgnoreCase))
