@@ -224,8 +224,7 @@ public sealed class LoginViewModel : ObservableObject
                 // Auto-login token for the game client, derived from the password.
                 result.Account.GameLoginToken = HeroLoginToken.Make(Password);
                 _session.SignIn(result.Account);
-                if (RememberMe) { _remember.Save(result.Account, _auth.SessionToken, _auth.Hero2008Token); _saved.Upsert(result.Account, _auth.SessionToken, _auth.Hero2008Token); }
-                else { _remember.Clear(); }
+                RememberOrForget(result.Account);
                 LoginSucceeded?.Invoke();
             }
             else if (result.RequiresVerification)
@@ -243,6 +242,13 @@ public sealed class LoginViewModel : ObservableObject
             ErrorMessage = Loc.T("Sunuculara şu an erişilemiyor. Lütfen birazdan tekrar dene.");
         }
         finally { IsBusy = false; }
+    }
+
+    // Remember me on: keep the account and its tokens; off: forget the remembered sign-in.
+    private void RememberOrForget(Models.Account account)
+    {
+        if (RememberMe) { _remember.Save(account, _auth.SessionToken, _auth.Hero2008Token); _saved.Upsert(account, _auth.SessionToken, _auth.Hero2008Token); }
+        else { _remember.Clear(); }
     }
 
     private async Task RegisterAsync()
@@ -299,8 +305,7 @@ public sealed class LoginViewModel : ObservableObject
                 // Auto-login path: sign straight in with the game login token.
                 result.Account.GameLoginToken = HeroLoginToken.Make(Password);
                 _session.SignIn(result.Account);
-                if (RememberMe) { _remember.Save(result.Account, _auth.SessionToken, _auth.Hero2008Token); _saved.Upsert(result.Account, _auth.SessionToken, _auth.Hero2008Token); }
-                else { _remember.Clear(); }
+                RememberOrForget(result.Account);
                 if (refCode.Length > 0) _pendingReferral.Set(Username.Trim(), refCode); // attached at this first sign-in
                 LoginSucceeded?.Invoke();
             }
